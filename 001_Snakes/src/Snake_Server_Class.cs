@@ -1,0 +1,259 @@
+using System;
+using System.Drawing;
+using System.Threading;
+using System.Windows.Forms;
+using System.IO;
+
+using Snakes.ImageHandling;
+
+
+/*
+ * Kontur aus einer Folge von Punkten; midpointX/midpointY summieren die Koordinaten auf.
+ * */
+public class WallContour {
+    public System.Drawing.Point[] points;
+    public Int32 numpoints = 0;
+    public Double midpointX = 0.0;
+    public Double midpointY = 0.0;
+
+    public WallContour() {
+
+    }
+
+    /// <summary>
+    /// points starts as null. Array.Resize creates the array on the first call and then grows it by
+    /// one element each time, copying all existing points.
+    /// </summary>
+    public void AddPoint(Int32 x, Int32 y) {
+        this.numpoints++;
+        Array.Resize(ref points, numpoints);
+        this.points[this.numpoints - 1].X = x;
+        this.points[this.numpoints - 1].Y = y;
+        // These fields hold sums, not averages. Divide them by numpoints to get the centre. For
+        // points (2,4) and (4,8), the sums are 6 and 12 and the centre is (3,6).
+        this.midpointX += x;
+        this.midpointY += y;
+    }
+
+}
+
+/**
+ * Server für die automatische Konturinitialisierung mit Anzeige in der GUI.
+ */
+public class SnakeServer
+{
+    /// <summary>Konturinitialisierung per Region-Growing.</summary>
+    private SnakeInitializationByRegionGrowing Snake;
+    /// <summary>Bitmap zum Übertragen.</summary>
+    private System.Drawing.Bitmap bm;
+    /// <summary>Breite der zu übertragenden Bitmap in Pixeln.</summary>
+    private int bmwidth;
+    /// <summary>Höhe der zu übertragenden Bitmap in Pixeln.</summary>
+    private int bmheight;
+    /// <summary>Schwellwert für das Region-Growing.</summary>
+    private byte Tolerance;
+    /// <summary>Länge in Prozent für die automatische Entfernung von Abschnitten.</summary>
+    private int AutoDeletePercentalLength;
+    /// <summary>Flag automatische Entfernung.</summary>
+    private bool AutoThinOut;
+    /// <summary>Flag morphologische Operationen durchführen.</summary>
+    private bool PerformMorphologicalOperations;
+
+    /// <summary>IP-Adresse des Servers.</summary>
+    private string ip;
+    /// <summary>Portadresse des Servers.</summary>
+    private int port;
+    /// <summary>Socket-Kennung (Client).</summary>
+    private uint calutilsock;
+    /// <summary>Socket-Kennung (Server).</summary>
+    private uint serversock;
+    /// <summary>Container-File zum Abspeichern der Daten.</summary>
+    private unsafe CRChunkFile_s *cf;
+    /// <summary>Status für Bestehen der Verbindung.</summary>
+    private bool connected;
+    /// <summary>Zeichenkette mit Bilderindentifkation.</summary>
+    private string namestring;
+    /// <summary>Bitmap für GUI-Vorschau.</summary>
+    private System.Drawing.Bitmap guibm;
+
+    /// <summary>Haupt-Vorschau-Bereich in der GUI.</summary>
+    private Panel panelSnakePreview;
+    /// <summary>Bild-Aufname-Komponente in der GUI.</summary>
+    private PictureBox snakePictureBox;
+    /// <summary>Text-Meldungs-Komponente in der GUI.</summary>
+    private RichTextBox snakeTextBox;
+
+
+    /**
+     * Führt das Region-Growing auf der übergebenen Bitmap aus und wartet auf dessen Ende.
+     * */
+    private SnakeInitializationByRegionGrowing getSnakePointsandCorners(Bitmap sbm)
+    {
+        // This method blocks the calling thread until the region growing is done.
+        SnakeInitializationByRegionGrowing snake = null;
+
+        // Konturinitialisierung anlegen.
+        snake = new SnakeInitializationByRegionGrowing();
+
+        // Bitmap zuweisen (Skalierung 1).
+        snake.AssignBitmap(sbm, 1);
+        // Schwellwert setzen.
+        snake.Tolerance = Tolerance;
+        // Lösch-Long setzen.
+        snake.AutoDeletePercentalLength = AutoDeletePercentalLength; 
+        // AthoThinOut setzen.
+        snake.AutoThinOut = AutoThinOut;
+        // Flag morphologische Operation durchführen.
+        snake.PerformMorphologicalOperations = PerformMorphologicalOperations;
+        // Konturberechnung ab Bildmitte starten.
+        snake.StartRegionGrowing(sbm.Width / 2,sbm.Height / 2);
+        // Warten bis Berechnung beendet.
+        snake.IdleEvent.WaitOne(-1,false);
+        
+        return snake;
+    }
+
+
+    /**
+     * Bikdanzeige in der GUI per Thread aktualisieren.
+     * */
+    private void UpdateGUI(Bitmap bitmap)
+    {
+        if ((this.snakePictureBox != null) && (bitmap != null))
+        {
+            if (this.snakePictureBox.InvokeRequired)
+            {
+                if (this.snakePictureBox.Image != null)
+                {
+                    // Alte Bildressource freigeben
+                    this.snakePictureBox.Image.Dispose();
+                }
+                // mehrfache Parameter für den Aufruf der Delegats-Methoden
+                object[] objs = new object[] { this.snakePictureBox, bitmap };
+
+                // Delegat für die Bilddarstellung aufrufen
+                SetPicBoxImageDelegate DoSetPicBoxImage = new SetPicBoxImageDelegate(this.PicBoxImagesetter);
+                
+                // BeginInvoke returns at once, so the image is set later on the GUI thread and
+                // this method does not wait for it.
+                this.snakePictureBox.BeginInvoke(DoSetPicBoxImage, objs);
+            }
+            else
+            {
+                // Bilddarstellung direkt 
+                PicBoxImagesetter(this.snakePictureBox, bitmap);
+            }
+        }
+    }
+
+    /**
+     * Textanzeige in der GUI per Thread aktualisieren.
+     * */
+    private void UpdateGUI(string text)
+    {
+        if ((this.snakeTextBox != null) && (text != null))
+        {
+            if (this.snakeTextBox.InvokeRequired)
+            {
+                // mehrfache Parameter für den Aufruf der Delegats-Methoden
+                object[] objs = new object[] { this.snakeTextBox, text };
+
+                // Delegat für Textanzeige aufrufen
+                SetTextBoxTextDelegate DoSetTextBoxText = new SetTextBoxTextDelegate(this.TextBoxTextsetter);
+                // The text is appended asynchronously on the GUI thread, so several calls in a row
+                // are appended in the order they were posted.
+                this.snakeTextBox.BeginInvoke(DoSetTextBoxText, objs);
+            }
+            else
+            {
+                // Textanzeige direkt
+                TextBoxTextsetter(this.snakeTextBox, text);
+            }
+        }
+    }
+
+
+    /** Bild in der PictureBox setzen und an die Größe des Vorschau-Panels anpassen.
+     * */
+    private void PicBoxImagesetter(PictureBox snakePictureBox, Bitmap bm)
+    {
+        // The PictureBox is resized to the whole preview panel each time an image is set.
+        snakePictureBox.Image = bm;
+        Size panelSize = panelSnakePreview.Size;
+        snakePictureBox.Size = panelSize;
+        
+        // Neuzeichnen der PictureBox erzwingen.
+        snakePictureBox.Update();
+        
+        // Nachrichtenschleife abarbeiten, damit die GUI reaktionsfähig bleibt.
+        Application.DoEvents();
+    }
+
+
+    /** Text an die Meldungsbox anhängen und ans Ende scrollen.
+     * */
+    private void TextBoxTextsetter(RichTextBox textBox, string text)
+    {
+        // Only ObjectDisposedException is caught. Any other exception from the box goes on to the
+        // caller.
+        try
+        {
+            // Layout während der Änderung aussetzen.
+            textBox.SuspendLayout();
+            // Box fokusieren und Text anhängen.
+            textBox.Focus();
+            textBox.AppendText(text);
+            
+            // Nur bei sichtbarer Box ans Ende scrollen.
+            if (textBox.Visible)
+            {
+                textBox.SelectionStart = textBox.Text.Length;
+                textBox.ScrollToCaret();
+                textBox.Refresh();
+            }
+            textBox.ResumeLayout();
+        }
+        catch (ObjectDisposedException) 
+        {
+            // Box wurde bereits freigegeben - Meldung wird verworfen.
+        }
+    }
+
+
+
+    /**
+     * Konstruktor des SnakeServers.
+     * */    
+	public SnakeServer(string nIP, int nport, 
+        Panel panelSnakePreview, PictureBox snakePictureBox, RichTextBox snakeTextBox)
+	{
+		// Schwellwert für das Region-Growing.
+		this.Tolerance = 100;
+		// maximale Länge.
+		this.AutoDeletePercentalLength = 100;
+		// AutoThinOff.
+		this.AutoThinOut = false;
+		// Morphologische Operationen durchführen.
+		this.PerformMorphologicalOperations = true; 
+
+		// IP.
+		this.ip = nIP;
+		// Port.
+		this.port = nport;
+
+		// Vorschaufenster.
+		this.panelSnakePreview = panelSnakePreview;
+		// Vorschaufenster.
+		this.snakePictureBox = snakePictureBox;
+		// Vorschaufenster.
+		this.snakeTextBox = snakeTextBox;
+		// Keine Verbindung.
+		this.connected = false;
+	} // Ende: public SnakeServer(string nIP, int nport, Panel panelSnakePreview, PictureBox snakePictureBox, RichTextBox snakeTextBox)  .
+
+    /// <summary>Delegat zum Setzen des Vorschaubilds im GUI-Thread.</summary>
+    private delegate void SetPicBoxImageDelegate(PictureBox snakePictureBox, Bitmap bm);
+
+    /// <summary>Delegat zum Anhängen von Meldungstext im GUI-Thread.</summary>
+    private delegate void SetTextBoxTextDelegate(RichTextBox snakeTextBox, string text);
+}
