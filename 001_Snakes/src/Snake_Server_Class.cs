@@ -251,6 +251,114 @@ public class SnakeServer
 		this.connected = false;
 	} // Ende: public SnakeServer(string nIP, int nport, Panel panelSnakePreview, PictureBox snakePictureBox, RichTextBox snakeTextBox)  .
 
+    /**
+     * Startet die Server-Schleife in einem Hintergrund-Thread, der mit dem Fenster endet.
+     * */
+    public void Start()
+    {
+        Thread serverThread = new Thread(new ThreadStart(this.ServerLoop));
+        serverThread.IsBackground = true;
+        serverThread.Start();
+    }
+
+    /**
+     * Nimmt Bilder vom Kalibrierungs-Client an und antwortet mit den Wandkonturen.
+     * */
+    private unsafe void ServerLoop()
+    {
+        msclr.interop.marshal_context context = new msclr.interop.marshal_context();
+        string portText = this.port.ToString();
+        string tempFolder = Path.GetTempPath();
+        sbyte* folder = context.MarshalString(ref tempFolder);
+        string[] names = new string[] { "snake", "tolerance", "autodeletepercentallength", "autothinout", "morphologicaloperations", "outer", "inner" };
+        sbyte*[] ansi = new sbyte*[names.Length];
+        for (int i = 0; i < names.Length; i++)
+        {
+            ansi[i] = context.MarshalString(ref names[i]);
+        }
+
+        // Server-Socket öffnen.
+        this.serversock = Module1.cr_simple_net_server(context.MarshalString(ref this.ip), context.MarshalString(ref portText));
+        while (true)
+        {
+            // Auf den Kalibrierungs-Client warten.
+            this.calutilsock = Module1.cr_simple_net_accept_client(this.serversock);
+            this.connected = true;
+            UpdateGUI("Calibration client connected.\n");
+            while (this.connected)
+            {
+                cr_simple_net_op_t op;
+                Module1.cr_simple_net_op_init(&op);
+                op.sock = this.calutilsock;
+                // Bild in den Temp-Ordner und danach die Chunk-Datei empfangen.
+                sbyte* path = null;
+                Module1.crReceiveFile(&op, folder, &path);
+                if (path != null)
+                {
+                    this.namestring = new string(path);
+                    Module1.free(path);
+                }
+                this.cf = Module1.crChunkFileRecvNet(&op);
+                if (Module1.cr_simple_net_op_fail(&op) != 0)
+                {
+                    this.connected = false;
+                    UpdateGUI("Calibration client disconnected.\n");
+                    continue;
+                }
+
+                this.bm = new Bitmap(this.namestring);
+                this.bmwidth = this.bm.Width;
+                this.bmheight = this.bm.Height;
+                // Einstellungen aus dem Block "snake" übernehmen.
+                CRChunkBlock_s* block = Module1.crChunkFileFindTypeID(this.cf, ansi[0], 0);
+                uint value;
+                if (block != null)
+                {
+                    if (Module1.crChunkBlockOptionAsUints(block, ansi[1], &value, 1) == 1)
+                        this.Tolerance = (byte)value;
+                    if (Module1.crChunkBlockOptionAsUints(block, ansi[2], &value, 1) == 1)
+                        this.AutoDeletePercentalLength = (int)value;
+                    if (Module1.crChunkBlockOptionAsUints(block, ansi[3], &value, 1) == 1)
+                        this.AutoThinOut = value != 0;
+                    if (Module1.crChunkBlockOptionAsUints(block, ansi[4], &value, 1) == 1)
+                        this.PerformMorphologicalOperations = value != 0;
+                }
+
+                // Konturen berechnen und als Optionen "outer" und "inner" zurücksenden.
+                this.Snake = getSnakePointsandCorners(this.bm);
+                WallContour[] contours = new WallContour[] { this.Snake.c_outer, this.Snake.c_inner };
+                for (int c = 0; c < contours.Length && block != null; c++)
+                {
+                    uint[] values = new uint[2 * contours[c].numpoints];
+                    for (int i = 0; i < contours[c].numpoints; i++)
+                    {
+                        values[2 * i] = (uint)contours[c].points[i].X;
+                        values[2 * i + 1] = (uint)contours[c].points[i].Y;
+                    }
+                    fixed (uint* v = values)
+                    {
+                        Module1.crChunkUintsToBlockOption(block, ansi[5 + c], v, (uint)values.Length);
+                    }
+                }
+                Module1.crChunkFileSendNet(&op, this.cf);
+
+                // Vorschau mit eingezeichneten Konturen.
+                this.guibm = new Bitmap(this.bm);
+                using (Graphics g = Graphics.FromImage(this.guibm))
+                {
+                    if (this.Snake.c_outer.numpoints > 1)
+                        g.DrawPolygon(Pens.Red, this.Snake.c_outer.points);
+                    if (this.Snake.c_inner.numpoints > 1)
+                        g.DrawPolygon(Pens.Lime, this.Snake.c_inner.points);
+                }
+                UpdateGUI(this.guibm);
+                UpdateGUI(string.Format("{0}: {1} outer, {2} inner contour points\n",
+                    Path.GetFileName(this.namestring), this.Snake.c_outer.numpoints, this.Snake.c_inner.numpoints));
+                this.Snake.Dispose();
+            }
+        }
+    }
+
     /// <summary>Delegat zum Setzen des Vorschaubilds im GUI-Thread.</summary>
     private delegate void SetPicBoxImageDelegate(PictureBox snakePictureBox, Bitmap bm);
 

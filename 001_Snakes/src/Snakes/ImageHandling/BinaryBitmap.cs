@@ -117,6 +117,39 @@ namespace Snakes.ImageHandling
             *mask = (byte)(1 << (7 - (iPos & 7)));
         }
 
+        //Füllt den gesperrten Puffer mit dem angegebenen Byte-Wert (wie memset).
+        public unsafe void Clear(int value)
+        {
+            Module1.memset(m_pixels, value, (uint)(Stride * m_Bmp.Height));
+        }
+
+        //Liefert, ob das Bit an (X,Y) gesetzt ist.
+        public unsafe bool CheckBit(int x, int y)
+        {
+            byte* bytePtr;
+            byte mask;
+            DetermineBytePositionAndMask(x, y, &bytePtr, &mask);
+            return (*bytePtr & mask) != 0;
+        }
+
+        //Setzt das Bit an (X,Y) auf 1.
+        public unsafe void SetBit(int x, int y)
+        {
+            byte* bytePtr;
+            byte mask;
+            DetermineBytePositionAndMask(x, y, &bytePtr, &mask);
+            *bytePtr |= mask;
+        }
+
+        //Setzt das Bit an (X,Y) auf 0.
+        public unsafe void ResetBit(int x, int y)
+        {
+            byte* bytePtr;
+            byte mask;
+            DetermineBytePositionAndMask(x, y, &bytePtr, &mask);
+            *bytePtr &= (byte)~mask;
+        }
+
         //Überprüfen, ob die (X,Y)-Kordinate im Bitmap (innerhalb des Bitmaps) liegt
         public bool IsPositionValid(int x, int y)
         {

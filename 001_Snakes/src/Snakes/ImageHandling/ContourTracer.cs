@@ -179,6 +179,47 @@ namespace Snakes.ImageHandling
             TraceContour(start, innerContour);
         }
 
+        // Verfolge die Kontur ab dem Startpunkt und sammle ihre Pixel.
+        private void TraceContour(DirectionalPoint start, ArrayList contour)
+        {
+            DirectionalPoint current = new DirectionalPoint();
+            current.Pixel = start.Pixel;
+            current.Delta = start.Delta;
+            Point pixel;
+            Point second = start.Pixel;
+            Point last = new Point(-1, -1);
+            bool firstStep = true;
+
+            // Die erste Suche beginnt in Startrichtung, jede weitere eine Richtung zurückgedreht.
+            // Ende: wieder am Startpixel und der nächste Schritt führt zum selben Pixel wie der
+            // erste Schritt (auch bei Einzelpixel, einpixeliger Linie und Loch).
+            while (true)
+            {
+                pixel = current.Pixel;
+                if (!firstStep)
+                {
+                    current.Delta = (current.Delta + 3) % 4;
+                }
+                FindSuccessor(current);
+                if (firstStep)
+                {
+                    second = current.Pixel;
+                }
+                else if (pixel == start.Pixel && current.Pixel == second)
+                {
+                    break;
+                }
+                // Bleibt der Weg auf einem Pixel stehen (Umkehr), wird es nur einmal eingetragen.
+                if (pixel != last)
+                {
+                    contour.Add(pixel);
+                    visitedRegion.SetBit(pixel.X, pixel.Y);
+                    last = pixel;
+                }
+                firstStep = false;
+            }
+        }
+
         private void FindSuccessor(DirectionalPoint DP)
         {
             int i;

@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Drawing.Imaging;
 using System.Threading;
 
 using System.Collections;
@@ -218,6 +219,90 @@ namespace Snakes.ImageHandling
             // protrusions. Swapping the two changes the resulting border.
             regionGrowingMask.Closing_Ones();
             regionGrowingMask.Opening_Ones();
+        }
+
+        /// <summary>Lässt die Region vom Startpunkt aus über alle 4-Nachbarn wachsen, deren Grauwert
+        /// höchstens um den Schwellwert vom Grauwert des Startpunkts abweicht.</summary>
+        private unsafe void GrowRegion()
+        {
+            Bitmap grayBitmap = Module1.ConvertColorBitmapToGrayscaleBitmap(regionGrowingBitmap);
+            int width = grayBitmap.Width;
+            int height = grayBitmap.Height;
+            BitmapData grayData = grayBitmap.LockBits(new Rectangle(0, 0, width, height), ImageLockMode.ReadOnly, PixelFormat.Format8bppIndexed);
+            byte* gray = (byte*)grayData.Scan0.ToPointer();
+            int stride = grayData.Stride;
+            this.seedGray = gray[seedPixel.Y * stride + seedPixel.X];
+
+            ReleaseMask();
+            regionGrowingMask = new BinaryBitmap(width, height);
+            regionGrowingMask.Lock();
+            regionGrowingMask.Clear(0);
+
+            // Flutfüllung mit eigenem Stapel der noch zu prüfenden Pixel.
+            Stack pending = new Stack();
+            pending.Push(seedPixel);
+            while (pending.Count > 0)
+            {
+                Point p = (Point)pending.Pop();
+                if (regionGrowingMask.IsPositionValid(p.X, p.Y) && !regionGrowingMask.CheckBit(p.X, p.Y)
+                    && Math.Abs(gray[p.Y * stride + p.X] - seedGray) <= tolerance)
+                {
+                    regionGrowingMask.SetBit(p.X, p.Y);
+                    pending.Push(new Point(p.X + 1, p.Y));
+                    pending.Push(new Point(p.X - 1, p.Y));
+                    pending.Push(new Point(p.X, p.Y + 1));
+                    pending.Push(new Point(p.X, p.Y - 1));
+                }
+            }
+
+            regionGrowingMask.ResetBorderBits();
+            regionGrowingMask.Unlock();
+            grayBitmap.UnlockBits(grayData);
+            grayBitmap.Dispose();
+        }
+
+        /// <summary>Extrahiert die äußeren und inneren Konturen der Maske als Initialkonturen.</summary>
+        private void ExtractInitialSnakes()
+        {
+            ContourTracer tracer = new ContourTracer();
+            tracer.AssignBitmap(regionGrowingMask);
+            tracer.FindContours();
+
+            extractedSnakes.Clear();
+            c_outer = new WallContour();
+            c_inner = new WallContour();
+            ArrayList[] contourLists = new ArrayList[] { tracer.OuterContours, tracer.InnerContours };
+            WallContour[] longestContours = new WallContour[] { c_outer, c_inner };
+
+            for (int i = 0; i < contourLists.Length; i++)
+            {
+                ArrayList longest = null;
+                foreach (ArrayList contour in contourLists[i])
+                {
+                    // Punkte in die Koordinaten der Snakes-Bitmap zurückrechnen.
+                    ArrayList snake = new ArrayList();
+                    foreach (Point p in contour)
+                    {
+                        snake.Add(new Point((int)(p.X / scale) + colOffset, (int)(p.Y / scale) + rowOffset));
+                    }
+                    // Kurze Konturen nur bei AutoThinOut auslassen.
+                    if (!autoThinOut || contour.Count * 100 >= autoDeletePercentalLength * tracer.MaxContourLength)
+                    {
+                        extractedSnakes.Add(snake);
+                    }
+                    if (longest == null || snake.Count > longest.Count)
+                    {
+                        longest = snake;
+                    }
+                }
+                if (longest != null)
+                {
+                    foreach (Point p in longest)
+                    {
+                        longestContours[i].AddPoint(p.X, p.Y);
+                    }
+                }
+            }
         }
 
         /// <summary>Berechnung im Thread: Region wachsen lassen, optional glätten und Konturen extrahieren.</summary>

@@ -56,6 +56,16 @@ namespace msclr.interop
 
         public partial class MarshalAdapter
         {
+            /// <summary>Legt eine nullterminierte ANSI-Kopie mit Module1.malloc an und vermerkt sie in der Aufräumliste.</summary>
+            public static unsafe sbyte* marshal_as(ref string _from, LinkedList<object> _clean_up_list)
+            {
+                byte[] bytes = System.Text.Encoding.Default.GetBytes(_from);
+                sbyte* result = (sbyte*)Module1.malloc((uint)bytes.Length + 1);
+                Marshal.Copy(bytes, 0, (IntPtr)result, bytes.Length);
+                result[bytes.Length] = 0;
+                _clean_up_list.AddLast(new NativeAnsiHandle(result));
+                return result;
+            }
         }
     }
 
@@ -63,6 +73,11 @@ namespace msclr.interop
     internal class NativeAnsiHandle : context_node_base, IDisposable
     {
         private unsafe sbyte* _ptr;
+
+        public unsafe NativeAnsiHandle(sbyte* ptr)
+        {
+            _ptr = ptr;
+        }
 
         /// <summary>
         /// The finalizer frees the native block if Dispose was never called.

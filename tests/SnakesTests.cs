@@ -1,0 +1,354 @@
+using System;
+using System.Collections;
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using msclr.interop;
+using Snakes.ImageHandling;
+using Xunit;
+
+public class SnakesTests
+{
+    internal static readonly string BinDir = Path.GetDirectoryName(typeof(SnakesTests).Assembly.Location);
+
+    internal static int FreePort()
+    {
+        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    internal static bool WaitForListener(int port, int seconds)
+    {
+        for (int i = 0; i < seconds * 5; i++)
+        {
+            try
+            {
+                using (new TcpClient("127.0.0.1", port)) return true;
+            }
+            catch (SocketException)
+            {
+                Thread.Sleep(200);
+            }
+        }
+        return false;
+    }
+
+    internal static string Calutil(params string[] args)
+    {
+        ProcessStartInfo info = new ProcessStartInfo(Path.Combine(BinDir, "calutil"), string.Join(" ", args));
+        info.UseShellExecute = false;
+        info.RedirectStandardOutput = true;
+        using (Process p = Process.Start(info))
+        {
+            string output = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            return output;
+        }
+    }
+
+    // A bright quadrilateral (left half 200, right half 230) on a dark ground, optionally with a
+    // dark hole; the rows 0..h-1 and columns 0..w-1.
+    static Bitmap Wall(bool hole, PixelFormat format = PixelFormat.Format24bppRgb)
+    {
+        Bitmap bmp = new Bitmap(200, 150, format);
+        using (Graphics g = Graphics.FromImage(bmp))
+        {
+            g.Clear(Color.FromArgb(30, 30, 30));
+            g.FillPolygon(new SolidBrush(Color.FromArgb(200, 200, 200)), new[] { new Point(40, 30), new Point(160, 30), new Point(160, 120), new Point(40, 120) });
+            g.FillRectangle(new SolidBrush(Color.FromArgb(230, 230, 230)), 120, 30, 41, 91);
+            if (hole)
+                g.FillRectangle(new SolidBrush(Color.FromArgb(30, 30, 30)), 60, 50, 20, 20);
+        }
+        return bmp;
+    }
+
+    static Rectangle Bounds(int[] xy)
+    {
+        int[] xs = xy.Where((v, i) => i % 2 == 0).ToArray();
+        int[] ys = xy.Where((v, i) => i % 2 == 1).ToArray();
+        return Rectangle.FromLTRB(xs.Min(), ys.Min(), xs.Max(), ys.Max());
+    }
+
+    static int[] Points(string output, string name)
+    {
+        string line = output.Split('\n').First(l => l.StartsWith(name + ":"));
+        return line.Substring(name.Length + 1).Split(new[] { ' ', ',' }, StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToArray();
+    }
+
+    static Rectangle Bounds(WallContour contour)
+    {
+        return Bounds(contour.points.SelectMany(p => new[] { p.X, p.Y }).ToArray());
+    }
+
+    [Fact]
+    public void J1_StartListensOnlyInVRWallMode()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "n2s_" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        int port = FreePort();
+        File.WriteAllText(Path.Combine(dir, "config.cfg"), "SnakeServerIP=127.0.0.1\nSnakeServerPort=" + port + "\nBeamerIP=127.0.0.1\n");
+        foreach (string mode in new[] { "/VRWall_ON", "" })
+        {
+            ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + Path.Combine(BinDir, "net2serial.exe") + "\" " + mode);
+            info.WorkingDirectory = dir;
+            info.UseShellExecute = false;
+            using (Process p = Process.Start(info))
+            {
+                bool listening = WaitForListener(port, mode == "" ? 4 : 30);
+                bool running = !p.HasExited;
+                p.Kill();
+                p.WaitForExit();
+                Assert.True(running);
+                Assert.Equal(mode != "", listening);
+            }
+        }
+    }
+
+    [Fact]
+    public void J2_ServerAnswersWithOuterAndInnerContours()
+    {
+        int port = FreePort();
+        Panel panel = new Panel();
+        PictureBox pictureBox = new PictureBox();
+        RichTextBox textBox = new RichTextBox();
+        new SnakeServer("127.0.0.1", port, panel, pictureBox, textBox).Start();
+        Assert.True(WaitForListener(port, 10));
+        string quad = Path.Combine(Path.GetTempPath(), "quad.png");
+        string hole = Path.Combine(Path.GetTempPath(), "hole.png");
+        Wall(false).Save(quad, ImageFormat.Png);
+        Wall(true).Save(hole, ImageFormat.Png);
+
+        // Each call is a client that connects and leaves again.
+        string first = Calutil("127.0.0.1", port.ToString(), "snake", quad);
+        Assert.Equal(new Rectangle(40, 30, 120, 90), Bounds(Points(first, "outer")));
+        Assert.Empty(Points(first, "inner"));
+
+        string second = Calutil("127.0.0.1", port.ToString(), "snake", hole);
+        Assert.Equal(new Rectangle(40, 30, 120, 90), Bounds(Points(second, "outer")));
+        Assert.Equal(new Rectangle(59, 49, 21, 21), Bounds(Points(second, "inner")));
+
+        // With tolerance 0 only the left half, where the seed lies, is grown.
+        string strict = Calutil("127.0.0.1", port.ToString(), "snake", quad, "tolerance=0", "morphologicaloperations=0");
+        Assert.Equal(new Rectangle(40, 30, 79, 89), Bounds(Points(strict, "outer")));
+
+        for (int i = 0; i < 50 && !textBox.Text.Contains("quad.png: "); i++)
+            Thread.Sleep(100);
+        Assert.Contains("hole.png: ", textBox.Text);
+        Assert.NotNull(pictureBox.Image);
+    }
+
+    static SnakeInitializationByRegionGrowing Grow(Bitmap bmp, float scale, bool thinOut, int percent)
+    {
+        SnakeInitializationByRegionGrowing snake = new SnakeInitializationByRegionGrowing();
+        snake.AssignBitmap(bmp, scale);
+        snake.Tolerance = 100;
+        snake.AutoThinOut = thinOut;
+        snake.AutoDeletePercentalLength = percent;
+        snake.PerformMorphologicalOperations = true;
+        snake.StartRegionGrowing(100, 75);
+        Assert.True(snake.IdleEvent.WaitOne(10000, false));
+        return snake;
+    }
+
+    [Fact]
+    public void J3_RegionGrowingExtractsOuterAndInnerContours()
+    {
+        using (SnakeInitializationByRegionGrowing snake = Grow(Wall(true), 1, false, 10))
+        {
+            Assert.Equal(200, snake.SeedGray);
+            Assert.Equal(2, snake.ExtractedSnakes.Count);
+            Assert.Equal(new Rectangle(40, 30, 120, 90), Bounds(snake.c_outer));
+            Assert.Equal(new Rectangle(59, 49, 21, 21), Bounds(snake.c_inner));
+        }
+    }
+
+    [Fact]
+    public void RegionGrowing_MapsPointsBackByScale()
+    {
+        Bitmap half = new Bitmap(Wall(false), 100, 75);
+        using (SnakeInitializationByRegionGrowing snake = Grow(half, 0.5f, false, 10))
+        {
+            Rectangle bounds = Bounds(snake.c_outer);
+            Assert.InRange(bounds.Left, 38, 42);
+            Assert.InRange(bounds.Right, 158, 162);
+        }
+    }
+
+    [Fact]
+    public void AutoThinOut_LeavesOutShortContoursOnlyWhenSet()
+    {
+        // The hole's contour is about a fifth of the outer one.
+        using (SnakeInitializationByRegionGrowing snake = Grow(Wall(true), 1, true, 50))
+        {
+            Assert.Single(snake.ExtractedSnakes);
+            Assert.Equal(new Rectangle(59, 49, 21, 21), Bounds(snake.c_inner));
+        }
+        using (SnakeInitializationByRegionGrowing snake = Grow(Wall(true), 1, true, 10))
+            Assert.Equal(2, snake.ExtractedSnakes.Count);
+    }
+
+    [Fact]
+    public void J4_BeamerIpDialog()
+    {
+        using (net2serial.IPrequestForm dialog = new net2serial.IPrequestForm("12.52.48.28"))
+        {
+            MaskedTextBox box = (MaskedTextBox)typeof(net2serial.IPrequestForm).GetField("maskedTextBoxBeamerIP", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog);
+            Assert.Equal("012.052.048.028", box.Text);
+            box.Text = "010000001005";
+            typeof(net2serial.IPrequestForm).GetMethod("buttonCancel_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog, new object[] { null, EventArgs.Empty });
+            Assert.Equal("12.52.48.28", dialog.IP);
+        }
+        using (net2serial.IPrequestForm dialog = new net2serial.IPrequestForm("12.52.48.28"))
+        {
+            MaskedTextBox box = (MaskedTextBox)typeof(net2serial.IPrequestForm).GetField("maskedTextBoxBeamerIP", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog);
+            box.Text = "010000001005";
+            typeof(net2serial.IPrequestForm).GetMethod("buttonOK_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog, new object[] { null, EventArgs.Empty });
+            Assert.Equal("10.0.1.5", dialog.IP);
+        }
+    }
+
+    class CountingControlThread : CustomControlThread
+    {
+        public int Runs;
+        public CountingControlThread() : base("test") { }
+        protected override void Execute()
+        {
+            Interlocked.Increment(ref Runs);
+            Thread.Sleep(5);
+        }
+    }
+
+    [Fact]
+    public void J5_CustomControlThreadRaisesEventsOnTheControlThread()
+    {
+        using (CountingControlThread worker = new CountingControlThread())
+        {
+            worker.CreateControl();
+            int uiThread = Thread.CurrentThread.ManagedThreadId;
+            string events = "";
+            EventHandler record = null;
+            worker.ExecutionStarted += (s, e) => events += Thread.CurrentThread.ManagedThreadId == uiThread ? "S" : "x";
+            worker.OneExecutionComplete += record = (s, e) => events += Thread.CurrentThread.ManagedThreadId == uiThread ? "O" : "x";
+            worker.ExecutionStopped += (s, e) => events += Thread.CurrentThread.ManagedThreadId == uiThread ? "E" : "x";
+
+            worker.StartExecution();
+            while (!worker.IdleEvent.WaitOne(10, false) || !events.EndsWith("E"))
+                Application.DoEvents();
+            Assert.Equal("SOE", events);
+
+            worker.OneExecutionComplete -= record;
+            worker.RunMode = CustomControlThread.RunModeType.Continously;
+            worker.StartExecution();
+            while (worker.Runs < 5)
+                Application.DoEvents();
+            worker.StopExecution();
+            while (!worker.IdleEvent.WaitOne(10, false) || !events.EndsWith("E"))
+                Application.DoEvents();
+            Assert.Equal("SOESE", events);
+            Assert.True(worker.Runs >= 5);
+        }
+    }
+
+    [Theory]
+    [InlineData(PixelFormat.Format24bppRgb, 255, 140)]
+    [InlineData(PixelFormat.Format32bppArgb, 255, 140)]
+    [InlineData(PixelFormat.Format32bppArgb, 128, 0)]
+    public void Grayscale_WeightsChannelsAndBlacksOutPartialAlpha(PixelFormat format, int alpha, int expected)
+    {
+        Bitmap bmp = new Bitmap(3, 2, format);
+        bmp.SetPixel(1, 1, Color.FromArgb(alpha, 100, 150, 200));
+        Bitmap gray = Module1.ConvertColorBitmapToGrayscaleBitmap(bmp);
+        Assert.Equal(PixelFormat.Format8bppIndexed, gray.PixelFormat);
+        BitmapData data = gray.LockBits(new Rectangle(0, 0, 3, 2), ImageLockMode.ReadOnly, PixelFormat.Format8bppIndexed);
+        byte value = System.Runtime.InteropServices.Marshal.ReadByte(data.Scan0, data.Stride + 1);
+        gray.UnlockBits(data);
+        Assert.Equal(expected, value);
+    }
+
+    [Fact]
+    public void Grayscale_UnsupportedFormatThrows()
+    {
+        Assert.Throws<InvalidOperationException>(() => Module1.ConvertColorBitmapToGrayscaleBitmap(new Bitmap(4, 4, PixelFormat.Format16bppRgb565)));
+    }
+
+    static BinaryBitmap Mask(int width, int height, params Rectangle[] areas)
+    {
+        BinaryBitmap mask = new BinaryBitmap(width, height);
+        mask.Lock();
+        mask.Clear(0);
+        foreach (Rectangle r in areas)
+            for (int y = r.Top; y < r.Bottom; y++)
+                for (int x = r.Left; x < r.Right; x++)
+                    mask.SetBit(x, y);
+        mask.Unlock();
+        return mask;
+    }
+
+    static bool Bit(BinaryBitmap mask, int x, int y)
+    {
+        mask.Lock();
+        bool set = mask.CheckBit(x, y);
+        mask.Unlock();
+        return set;
+    }
+
+    [Fact]
+    public void Morphology_ClosingFillsGapAndOpeningRemovesSpeck()
+    {
+        // Two blocks with a one-pixel gap at column 20.
+        BinaryBitmap closing = Mask(48, 20, new Rectangle(5, 5, 15, 10), new Rectangle(21, 5, 15, 10));
+        Assert.False(Bit(closing, 20, 9));
+        closing.Closing_Ones();
+        Assert.True(Bit(closing, 20, 9));
+
+        BinaryBitmap opening = Mask(48, 20, new Rectangle(5, 5, 15, 10), new Rectangle(40, 3, 1, 1));
+        opening.Opening_Ones();
+        Assert.False(Bit(opening, 40, 3));
+        Assert.True(Bit(opening, 10, 9));
+    }
+
+    [Fact]
+    public void TraceContour_EndsForPixelLineAndHole()
+    {
+        ContourTracer tracer = new ContourTracer();
+        tracer.AssignBitmap(Mask(10, 10, new Rectangle(4, 4, 1, 1)));
+        tracer.FindContours();
+        Assert.Equal(new ArrayList { new Point(4, 4) }, (ArrayList)tracer.OuterContours[0]);
+
+        tracer = new ContourTracer();
+        tracer.AssignBitmap(Mask(10, 10, new Rectangle(2, 4, 3, 1)));
+        tracer.FindContours();
+        Assert.Equal(new ArrayList { new Point(2, 4), new Point(3, 4), new Point(4, 4), new Point(3, 4), new Point(2, 4) }, (ArrayList)tracer.OuterContours[0]);
+
+        // A ring of width one around the pixel (4, 4).
+        tracer = new ContourTracer();
+        tracer.AssignBitmap(Mask(10, 10, new Rectangle(3, 3, 3, 1), new Rectangle(3, 5, 3, 1), new Rectangle(3, 4, 1, 1), new Rectangle(5, 4, 1, 1)));
+        tracer.FindContours();
+        Assert.Single(tracer.OuterContours);
+        Assert.Single(tracer.InnerContours);
+        Assert.Equal(8, ((ArrayList)tracer.OuterContours[0]).Count);
+        Assert.Equal(8, tracer.MaxContourLength);
+    }
+
+    [Fact]
+    public unsafe void MarshalContext_CopiesAnsiAndReleasesWithTheContext()
+    {
+        marshal_context context = new marshal_context();
+        string text = "127.0.0.1";
+        sbyte* copy = context.MarshalString(ref text);
+        Assert.Equal(9u, Module1.strlen(copy));
+        Assert.Equal(text, new string(copy));
+        Assert.IsType<NativeAnsiHandle>(context._clean_up_list.First.Value);
+        context.Dispose();
+    }
+}
