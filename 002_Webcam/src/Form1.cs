@@ -1317,7 +1317,7 @@ namespace Webcam
                 }
                 // This always writes Bild.jpg into folderBrowserDialog1.SelectedPath and replaces
                 // the previous capture. The text box path is not read here.
-                this.frame.Save(this.folderBrowserDialog1.SelectedPath + "\\Bild.jpg", ImageFormat.Jpeg);
+                this.frame.Save(Path.Combine(this.folderBrowserDialog1.SelectedPath, "Bild.jpg"), ImageFormat.Jpeg);
                 num1 = 0;
             }
             return num1;
