@@ -10,35 +10,46 @@ using DirectShowLib;
 using Webcam;
 using Xunit;
 
-public class WebcamTests
+// The Webcam Server for the tests, run as Program runs it: Form1 on a UI thread of its own,
+// closed when the tests are done.
+public class WebcamApp : IDisposable
 {
-    // One Webcam Server for all tests, run as Program runs it: Form1 on a UI thread of its own.
-    static readonly Form1 App = StartApp();
+    public static Form1 Form;
     // What the window showed when it opened.
-    static string[] opened;
+    public static string[] Opened;
 
-    static Form1 StartApp()
+    public WebcamApp()
     {
-        Form1 form = null;
-        string[] snapshot = null;
         ManualResetEvent shown = new ManualResetEvent(false);
         Thread ui = new Thread(() =>
         {
-            form = new Form1();
+            Form1 form = new Form1();
             form.Shown += (s, e) =>
             {
-                snapshot = new[] { "textBox1", "textBox2", "textBoxpath" }.Select(n => ((TextBox)typeof(Form1).GetField(n, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Text)
+                Opened = new[] { "textBox1", "textBox2", "textBoxpath" }.Select(n => ((TextBox)typeof(Form1).GetField(n, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Text)
                     .Concat(new[] { form.orientation.ToString() }).ToArray();
+                Form = form;
                 shown.Set();
             };
-            Application.Run(form);
+            System.Windows.Forms.Application.Run(form);
         });
         ui.IsBackground = true;
         ui.SetApartmentState(ApartmentState.STA);
         ui.Start();
         shown.WaitOne();
-        opened = snapshot;
-        return form;
+    }
+
+    public void Dispose()
+    {
+        Form.Invoke(new Action(Form.Close));
+    }
+}
+
+public class WebcamTests : IClassFixture<WebcamApp>
+{
+    static Form1 App
+    {
+        get { return WebcamApp.Form; }
     }
 
     static void Ui(Action action)
@@ -99,7 +110,7 @@ public class WebcamTests
     public void W1_StartShowsTheConfiguredSettingsAndListens()
     {
         Assert.Equal("Webcam Server", App.Text);
-        Assert.Equal(new[] { "640", "480", "/tmp", "0" }, opened);
+        Assert.Equal(new[] { "640", "480", "/tmp", "0" }, WebcamApp.Opened);
         Assert.True(SnakesTests.WaitForListener(6001, 10));
     }
 
