@@ -147,6 +147,28 @@ public class SnakesTests
         Assert.NotNull(pictureBox.Image);
     }
 
+    [Fact]
+    public void SnakeServer_ShowingTheSameImageAgainKeepsItUsable()
+    {
+        PictureBox pictureBox = new PictureBox();
+        pictureBox.CreateControl();
+        SnakeServer server = new SnakeServer("127.0.0.1", FreePort(), new Panel(), pictureBox, new RichTextBox());
+        MethodInfo update = typeof(SnakeServer).GetMethod("UpdateGUI", BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { typeof(Bitmap) }, null);
+        Bitmap shown = new Bitmap(4, 3);
+        for (int i = 0; i < 2; i++)
+        {
+            // From a worker thread, as the server loop calls it.
+            Thread worker = new Thread(() => update.Invoke(server, new object[] { shown }));
+            worker.Start();
+            worker.Join();
+            for (int j = 0; j < 50 && pictureBox.Image != shown; j++)
+                Application.DoEvents();
+        }
+        Application.DoEvents();
+        Assert.Same(shown, pictureBox.Image);
+        Assert.Equal(4, pictureBox.Image.Width);
+    }
+
     static SnakeInitializationByRegionGrowing Grow(Bitmap bmp, float scale, bool thinOut, int percent)
     {
         SnakeInitializationByRegionGrowing snake = new SnakeInitializationByRegionGrowing();
@@ -170,6 +192,46 @@ public class SnakesTests
             Assert.Equal(new Rectangle(40, 30, 120, 90), Bounds(snake.c_outer));
             Assert.Equal(new Rectangle(59, 49, 21, 21), Bounds(snake.c_inner));
         }
+    }
+
+    [Fact]
+    public void RegionGrowing_DisposeWaitsForTheRunBeforeReleasingTheMask()
+    {
+        Bitmap large = new Bitmap(1200, 1200, PixelFormat.Format24bppRgb);
+        using (Graphics g = Graphics.FromImage(large))
+            g.Clear(Color.White);
+        SnakeInitializationByRegionGrowing snake = new SnakeInitializationByRegionGrowing();
+        snake.AssignBitmap(large, 1);
+        snake.PerformMorphologicalOperations = true;
+        snake.StartRegionGrowing(600, 600);
+        Thread.Sleep(200);
+        Assert.False(snake.IdleEvent.WaitOne(0, false));
+        snake.Dispose();
+        Assert.Single(snake.ExtractedSnakes);
+    }
+
+    class CountingThread : CustomThread
+    {
+        public int Runs;
+        public CountingThread() : base("test") { }
+        protected override void Execute()
+        {
+            Interlocked.Increment(ref Runs);
+            Thread.Sleep(5);
+        }
+    }
+
+    [Fact]
+    public void CustomThread_DisposeEndsAContinuousRun()
+    {
+        CountingThread worker = new CountingThread();
+        worker.RunMode = CustomThread.RunModeType.Continously;
+        worker.StartExecution();
+        while (worker.Runs < 3)
+            Thread.Sleep(5);
+        Thread disposer = new Thread(worker.Dispose);
+        disposer.Start();
+        Assert.True(disposer.Join(5000));
     }
 
     [Fact]
@@ -215,6 +277,14 @@ public class SnakesTests
             typeof(net2serial.IPrequestForm).GetMethod("buttonOK_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog, new object[] { null, EventArgs.Empty });
             Assert.Equal("10.0.1.5", dialog.IP);
         }
+        using (net2serial.IPrequestForm dialog = new net2serial.IPrequestForm("12.52.48.28"))
+        {
+            // Groups of fewer than three digits leave mask positions empty.
+            MaskedTextBox box = (MaskedTextBox)typeof(net2serial.IPrequestForm).GetField("maskedTextBoxBeamerIP", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog);
+            box.Text = "10 0  1  5";
+            typeof(net2serial.IPrequestForm).GetMethod("buttonOK_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog, new object[] { null, EventArgs.Empty });
+            Assert.Equal("10.0.1.5", dialog.IP);
+        }
     }
 
     class CountingControlThread : CustomControlThread
@@ -231,11 +301,11 @@ public class SnakesTests
     [Fact]
     public void J5_CustomControlThreadRaisesEventsOnTheControlThread()
     {
+        string events = "";
         using (CountingControlThread worker = new CountingControlThread())
         {
             worker.CreateControl();
             int uiThread = Thread.CurrentThread.ManagedThreadId;
-            string events = "";
             EventHandler record = null;
             worker.ExecutionStarted += (s, e) => events += Thread.CurrentThread.ManagedThreadId == uiThread ? "S" : "x";
             worker.OneExecutionComplete += record = (s, e) => events += Thread.CurrentThread.ManagedThreadId == uiThread ? "O" : "x";
@@ -256,14 +326,21 @@ public class SnakesTests
                 Application.DoEvents();
             Assert.Equal("SOESE", events);
             Assert.True(worker.Runs >= 5);
+
+            // Disposed on this thread during a run, whose notifications wait for this thread.
+            int runs = worker.Runs;
+            worker.StartExecution();
+            while (worker.Runs == runs)
+                Application.DoEvents();
         }
+        Assert.Equal("SOESESE", events);
     }
 
     [Theory]
     [InlineData(PixelFormat.Format24bppRgb, 255, 140)]
     [InlineData(PixelFormat.Format32bppArgb, 255, 140)]
-    [InlineData(PixelFormat.Format32bppArgb, 128, 0)]
-    public void Grayscale_WeightsChannelsAndBlacksOutPartialAlpha(PixelFormat format, int alpha, int expected)
+    [InlineData(PixelFormat.Format32bppArgb, 128, 70)]
+    public void Grayscale_WeightsChannelsAndScalesByAlpha(PixelFormat format, int alpha, int expected)
     {
         Bitmap bmp = new Bitmap(3, 2, format);
         bmp.SetPixel(1, 1, Color.FromArgb(alpha, 100, 150, 200));
@@ -315,6 +392,11 @@ public class SnakesTests
         opening.Opening_Ones();
         Assert.False(Bit(opening, 40, 3));
         Assert.True(Bit(opening, 10, 9));
+
+        // Width 20 ends inside a byte; the border row is not visited, as at width 48.
+        BinaryBitmap partial = Mask(20, 20, new Rectangle(1, 19, 1, 1));
+        partial.Dilate_Ones();
+        Assert.False(Bit(partial, 1, 18));
     }
 
     [Fact]
@@ -350,5 +432,15 @@ public class SnakesTests
         Assert.Equal(text, new string(copy));
         Assert.IsType<NativeAnsiHandle>(context._clean_up_list.First.Value);
         context.Dispose();
+        // A second Dispose frees no block a second time.
+        context.Dispose();
+        Assert.Empty(context._clean_up_list);
+        NativeAnsiHandle ansi = new NativeAnsiHandle((sbyte*)Module1.malloc(16));
+        ansi.Dispose();
+        ansi.Dispose();
+        char* wide;
+        UnicodeStringHandle unicode = new UnicodeStringHandle(&wide, text);
+        unicode.Dispose();
+        unicode.Dispose();
     }
 }

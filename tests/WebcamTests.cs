@@ -187,8 +187,8 @@ public class WebcamTests : IClassFixture<WebcamApp>
         }
     }
 
-    [Fact]
-    public void W4_DotsButtonChoosesTheCapturePath()
+    // Opens the folder dialog with the "..." button, picks Personal when asked and presses the button.
+    static void ChooseFolder(string button, bool personal)
     {
         App.BeginInvoke(new Action(() => Click("button5_Click")));
         Form dialog = null;
@@ -203,9 +203,18 @@ public class WebcamTests : IClassFixture<WebcamApp>
             Func<Control, Control[]> all = null;
             all = c => new[] { c }.Concat(c.Controls.Cast<Control>().SelectMany(all)).ToArray();
             TreeView tree = all(dialog).OfType<TreeView>().First();
-            tree.SelectedNode = tree.Nodes[0].Nodes.Cast<TreeNode>().First(n => n.Text == "Personal");
-            all(dialog).OfType<Button>().First(b => b.Text == "OK").PerformClick();
+            if (personal)
+                tree.SelectedNode = tree.Nodes[0].Nodes.Cast<TreeNode>().First(n => n.Text == "Personal");
+            all(dialog).OfType<Button>().First(b => b.Text == button).PerformClick();
         });
+        for (int i = 0; i < 50 && dialog.Visible; i++)
+            Thread.Sleep(100);
+    }
+
+    [Fact]
+    public void W4_DotsButtonChoosesTheCapturePath()
+    {
+        ChooseFolder("OK", true);
         string home = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
         string path = null;
         for (int i = 0; i < 50 && path != home; i++)
@@ -218,6 +227,14 @@ public class WebcamTests : IClassFixture<WebcamApp>
             Assert.Equal(home, Control<FolderBrowserDialog>("folderBrowserDialog1").SelectedPath);
         });
         Assert.Equal(home, path);
+
+        // Cancel keeps the folder shown.
+        ChooseFolder("Cancel", false);
+        Ui(() =>
+        {
+            Assert.Equal(home, Control<FolderBrowserDialog>("folderBrowserDialog1").SelectedPath);
+            Assert.Equal(home, Control<TextBox>("textBoxpath").Text);
+        });
     }
 
     [Fact]
@@ -308,9 +325,12 @@ public class WebcamTests : IClassFixture<WebcamApp>
         {
             Start(320, 240);
             App.Exposuremax = -10;
+            // A step of 2 puts the slider at half the device value.
+            App.Exposurestep = 2;
             Camera.Set(CameraControlProperty.Exposure, -12, CameraControlFlags.Manual);
             App.SW_Exposure();
             AssertDevice(CameraControlProperty.Exposure, -10, false);
+            Assert.Equal(-5, Control<TrackBar>("trackBar2").Value);
             Assert.True(int.Parse(Control<TextBox>("textBoxMean").Text) < 96);
             App.DisconnectWebcam();
             Assert.Equal(2, App.SW_Exposure());

@@ -144,12 +144,13 @@ internal class Module1 {
                 result = -1;
             } else {
                 try {
-                    // Run blocks until the main form closes. Any exception escaping the form is
-                    // swallowed, so the process still returns 0 after a failure inside the window.
+                    // Run blocks until the main form closes. An exception escaping the form ends
+                    // the process with -1, as the other failures do.
                     System.Windows.Forms.Application.Run(new net2serial.net2serial_form(configFile, vrWallMode));
+                    result = 0;
                 } catch (System.Exception) {
+                    result = -1;
                 } // try-catch
-                result = 0;
             } // if..else
         } else {
             System.Windows.Forms.MessageBox.Show("This application can only be startet once.", "Notification", System.Windows.Forms.MessageBoxButtons.OK);
@@ -221,7 +222,8 @@ internal class Module1 {
         gray.Palette = palette;
         if (sourceBMP.PixelFormat == System.Drawing.Imaging.PixelFormat.Format8bppIndexed) {
             // Indexed 8-bit input is cloned as it is and keeps its own palette, which need not be
-            // grayscale. The bitmap built above is dropped in this case.
+            // grayscale. The bitmap built above is released in this case.
+            gray.Dispose();
             gray = (System.Drawing.Bitmap)sourceBMP.Clone();
         } else {
             bytesPerPixel = 0u;
@@ -233,6 +235,7 @@ internal class Module1 {
             } else if (format == System.Drawing.Imaging.PixelFormat.Format32bppRgb || format == System.Drawing.Imaging.PixelFormat.Format32bppArgb) {
                 bytesPerPixel = 4u;
             } else {
+                gray.Dispose();
                 throw new System.InvalidOperationException("Image format not supported");
             } // if..else
             sourceRect = new System.Drawing.Rectangle(0, 0, (int)width, (int)height);
@@ -262,10 +265,9 @@ internal class Module1 {
                     // 4-byte formats. Format32bppRgb is included, so its unused fourth byte is
                     // read as alpha too.
                     if (4u == bytesPerPixel) {
-                        // The division by 255 is truncated to an integer, so the factor is 1 only
-                        // when the fourth byte is 255 and 0 otherwise. Any pixel that is not fully
-                        // opaque therefore becomes black.
-                        dst[(int)row * grayStride + (int)col] = (byte)(dst[(int)row * grayStride + (int)col] * ((int)(uint)((float)src[(int)row * srcStride + (int)srcOffset + 3] / 255d) & 255));
+                        // The gray value is scaled by the fourth byte divided by 255, so a pixel
+                        // with alpha 128 keeps about half of its gray value.
+                        dst[(int)row * grayStride + (int)col] = (byte)((uint)(dst[(int)row * grayStride + (int)col] * ((float)src[(int)row * srcStride + (int)srcOffset + 3] / 255d)) & 255);
                     } // if (4u == bytesPerPixel)
                     // This advances by the bytes per pixel, so with 4-byte pixels the alpha byte
                     // is skipped for the next pixel's blue.

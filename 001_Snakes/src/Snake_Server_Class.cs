@@ -123,11 +123,6 @@ public class SnakeServer
         {
             if (this.snakePictureBox.InvokeRequired)
             {
-                if (this.snakePictureBox.Image != null)
-                {
-                    // Alte Bildressource freigeben
-                    this.snakePictureBox.Image.Dispose();
-                }
                 // mehrfache Parameter für den Aufruf der Delegats-Methoden
                 object[] objs = new object[] { this.snakePictureBox, bitmap };
 
@@ -178,7 +173,13 @@ public class SnakeServer
     private void PicBoxImagesetter(PictureBox snakePictureBox, Bitmap bm)
     {
         // The PictureBox is resized to the whole preview panel each time an image is set.
+        Image oldImage = snakePictureBox.Image;
         snakePictureBox.Image = bm;
+        if ((oldImage != null) && (oldImage != bm))
+        {
+            // Alte Bildressource erst nach dem Ersetzen im GUI-Thread freigeben
+            oldImage.Dispose();
+        }
         Size panelSize = panelSnakePreview.Size;
         snakePictureBox.Size = panelSize;
         

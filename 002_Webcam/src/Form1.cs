@@ -1210,9 +1210,14 @@ namespace Webcam
             string path = null;
             ((IWiaVideo)WiaVideoObj).TakePicture(ref path);
             FileInfo fileInfo = new FileInfo(path);
-            FileStream fileStream = new FileStream(path, FileMode.Open, FileAccess.Read);
-            this.pictureBox1.Image = Image.FromStream(fileStream);
-            fileStream.Close();
+            Image previous = this.pictureBox1.Image;
+            using (FileStream fileStream = new FileStream(path, FileMode.Open, FileAccess.Read))
+            using (Image image = Image.FromStream(fileStream))
+            {
+                // A copy needs no open stream; the picture it replaces is released.
+                this.pictureBox1.Image = new Bitmap(image);
+            }
+            previous?.Dispose();
             // The file is deleted after loading, so repeated ticks do not leave files behind.
             fileInfo.Delete();
         }
@@ -1242,9 +1247,9 @@ namespace Webcam
         {
             FolderBrowserDialog folderBrowserDialog1 = new FolderBrowserDialog();
             this.folderBrowserDialog1 = folderBrowserDialog1;
-            // The new dialog replaces the designer one and always opens at C:\. Capture later
-            // reads its SelectedPath.
-            folderBrowserDialog1.SelectedPath = "C:\\";
+            // The new dialog replaces the designer one and opens at the path shown, so Cancel
+            // keeps it. Capture later reads its SelectedPath.
+            folderBrowserDialog1.SelectedPath = this.textBoxpath.Text;
             if (this.folderBrowserDialog1.ShowDialog() == DialogResult.OK)
             {
                 this.textBoxpath.Text = this.folderBrowserDialog1.SelectedPath;
@@ -1559,13 +1564,12 @@ namespace Webcam
                     else
                     {
                         Thread.Sleep(this.FocusTime);
-                        if (this.m_icc.Get(CameraControlProperty.Focus, out pLValue, out pFlag) != 0)
+                        if (this.m_icc.Get(CameraControlProperty.Focus, out pLValue, out pFlag) != 0 || this.m_icc.Set(CameraControlProperty.Focus, pLValue, CameraControlFlags.Manual) != 0)
                         {
                             num1 = 3;
                         }
                         else
                         {
-                            this.m_icc.Set(CameraControlProperty.Focus, pLValue, CameraControlFlags.Manual);
                             int num2 = pLValue;
                             string Text = num2.ToString();
                             this.textBoxFocus.Text = Text;
@@ -1607,13 +1611,12 @@ namespace Webcam
                     else
                     {
                         Thread.Sleep(this.WBTime);
-                        if (this.m_ivpa.Get(VideoProcAmpProperty.WhiteBalance, out pLValue, out pLFlags) != 0)
+                        if (this.m_ivpa.Get(VideoProcAmpProperty.WhiteBalance, out pLValue, out pLFlags) != 0 || this.m_ivpa.Set(VideoProcAmpProperty.WhiteBalance, pLValue, VideoProcAmpFlags.Manual) != 0)
                         {
                             num1 = 3;
                         }
                         else
                         {
-                            this.m_ivpa.Set(VideoProcAmpProperty.WhiteBalance, pLValue, VideoProcAmpFlags.Manual);
                             int num2 = pLValue;
                             string Text = num2.ToString();
                             this.textBoxWhiteBalance.Text = Text;
@@ -1745,6 +1748,7 @@ namespace Webcam
                         double num2 = 0.0;
                         for (int index = 0; index < 256; ++index)
                             num2 += (double)numArray[index] * (double)index / (double)(img.Size.Height * img.Size.Width);
+                        img.Dispose();
                         int num3 = (int)num2;
                         this.textBoxMean.Text = num3.ToString();
                         // The target band is 96..138. Below it exposure rises by one step, and
@@ -1766,7 +1770,7 @@ namespace Webcam
                         int num4 = pLValue;
                         string Text = num4.ToString();
                         this.textBoxExposure.Text = Text;
-                        this.trackBar2.Value = pLValue;
+                        this.trackBar2.Value = pLValue / this.Exposurestep;
                         // This loop runs on the UI thread. DoEvents lets the text boxes repaint
                         // between steps, and it also lets other UI events, including timer ticks
                         // and this button, run inside the loop.

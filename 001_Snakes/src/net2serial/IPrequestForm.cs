@@ -194,8 +194,8 @@ namespace net2serial
                 IPTokens = maskedTextBoxBeamerIP.Text.Split( split );
                 // Führende Nullen abstreifen (012.052.048.028 -> 12.52.48.28).
                 for (Index_01 = 0; Index_01 < IPTokens.Length; Index_01++) { 
-                    // Führende Nullen abstreifen.
-                    IPTokens[Index_01] = IPTokens[Index_01].TrimStart(zeroOnly);
+                    // Leerstellen nicht gefüllter Maskenstellen entfernen und führende Nullen abstreifen.
+                    IPTokens[Index_01] = IPTokens[Index_01].Replace(" ", String.Empty).TrimStart(zeroOnly);
                     // IP vollständig abgestreift (IP war nur aus Nullen).
                     if (IPTokens[Index_01] == String.Empty)
                     {

@@ -466,9 +466,9 @@ namespace Snakes.ImageHandling
             WidthBytes = Stride;
             int iRow, iCol;
 
-            // Bytes per padded row; the column loop works on bytes, so it needs at least two of
-            // them.
-            int OmStride = m_width_bits >> 3;
+            // Whole bytes of real pixels per row; the column loop works on bytes, so it needs at
+            // least two of them. The remaining bits of a partial last byte follow the loop.
+            int OmStride = ImWidth >> 3;
 
             //Mögliche Restbits
             int nrbits = m_width_bits - ImWidth;

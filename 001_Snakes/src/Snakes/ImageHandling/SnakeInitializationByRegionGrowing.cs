@@ -326,13 +326,13 @@ namespace Snakes.ImageHandling
             {
                 try
                 {
-                    // The mask is released first. base.Dispose runs in finally even if this
-                    // throws, so the worker thread is still ended.
-                    ReleaseMask();
+                    // The worker thread is ended first, so it no longer uses the mask. The mask
+                    // is released in finally even if this throws.
+                    base.Dispose(true);
                 }
                 finally
                 {
-                    base.Dispose(true);
+                    ReleaseMask();
                 }
             }
             else

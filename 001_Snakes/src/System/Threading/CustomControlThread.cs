@@ -177,9 +177,10 @@ namespace System.Threading
         {
             // Let the thread die...
             this.threadKillEvent.Set(); // Raise thread kill event
-            // Blocks until ThreadProc returns. The worker only sees the kill event while idle; a
-            // run in Continously mode must first be ended with StopExecution.
-            this.thread.Join();         // Wait for thread to kill itself
+            // Waits until ThreadProc returns. The kill event also ends a Continously run, and the
+            // messages are pumped meanwhile, so a synchronous Invoke from the worker can still run.
+            while (!this.thread.Join(10)) // Wait for thread to kill itself
+                Application.DoEvents();
 
             // Release managed resources
             if (this.threadIdleEvent != null) this.threadIdleEvent.Close();
@@ -246,9 +247,9 @@ namespace System.Threading
                 else
                     this.BeginInvoke(this.onExecutionStarted, new object[] { this, EventArgs.Empty });
 
-                // A stop set before this check ends the run without calling Execute; in Once mode
-                // the loop sets the stop itself after one pass.
-                while (!this.threadStopEvent.WaitOne(0, false))
+                // A stop or kill set before this check ends the run without calling Execute; in
+                // Once mode the loop sets the stop itself after one pass.
+                while (!this.threadStopEvent.WaitOne(0, false) && !this.threadKillEvent.WaitOne(0, false))
                 {
                     this.Execute();
 

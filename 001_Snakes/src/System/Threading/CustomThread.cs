@@ -187,8 +187,7 @@ namespace System.Threading
             // Thread beenden
             threadKillEvent.Set();
             // Join must come before the events are disposed, because the worker still waits on
-            // them. The kill event is only checked at the outer WaitAny, so in Continously mode
-            // Join blocks until StopExecution ends the current run.
+            // them. The kill event also ends a Continously run after its current Execute.
             thread.Join();
 
             // Speicher der Synchronisationsobjekte löschen
@@ -335,8 +334,9 @@ namespace System.Threading
                 OnExecutionStarted(this, EventArgs.Empty);
 
                 // A zero timeout only polls the event, so Execute calls follow each other without
-                // delay. A successful poll also consumes the auto-reset signal.
-                while (!threadStopEvent.WaitOne(0, false))
+                // delay. A successful poll also consumes the auto-reset signal. The kill event
+                // ends the run as well.
+                while (!threadStopEvent.WaitOne(0, false) && !threadKillEvent.WaitOne(0, false))
                 {
                     // Abgeleitete Execute-Methode ausführen
                     Execute();

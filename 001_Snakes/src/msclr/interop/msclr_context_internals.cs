@@ -37,6 +37,8 @@ namespace msclr.interop
                     disposable.Dispose();
                 }
             }
+            // Emptied, so a second Dispose of the context frees nothing twice.
+            _clean_up_list.Clear();
         }
 
         protected virtual void Dispose(bool disposing)
@@ -97,6 +99,7 @@ namespace msclr.interop
             if (_ptr != null)
             {
                 Module1.ReleaseBlock((void*)_ptr);
+                _ptr = null;
             }
         }
 
@@ -150,6 +153,7 @@ namespace msclr.interop
             if (_ip != IntPtr.Zero)
             {
                 Marshal.FreeHGlobal(_ip);
+                _ip = IntPtr.Zero;
             }
         }
 
