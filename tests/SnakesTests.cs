@@ -262,28 +262,18 @@ public class SnakesTests
     [Fact]
     public void J4_BeamerIpDialog()
     {
-        using (net2serial.IPrequestForm dialog = new net2serial.IPrequestForm("12.52.48.28"))
+        // Cancel keeps the IP; OK takes the input without leading zeros, and groups of fewer than
+        // three digits leave mask positions empty.
+        foreach (string[] step in new[] { new[] { "010000001005", "buttonCancel_Click", "12.52.48.28" }, new[] { "010000001005", "buttonOK_Click", "10.0.1.5" }, new[] { "10 0  1  5", "buttonOK_Click", "10.0.1.5" } })
         {
-            MaskedTextBox box = (MaskedTextBox)typeof(net2serial.IPrequestForm).GetField("maskedTextBoxBeamerIP", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog);
-            Assert.Equal("012.052.048.028", box.Text);
-            box.Text = "010000001005";
-            typeof(net2serial.IPrequestForm).GetMethod("buttonCancel_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog, new object[] { null, EventArgs.Empty });
-            Assert.Equal("12.52.48.28", dialog.IP);
-        }
-        using (net2serial.IPrequestForm dialog = new net2serial.IPrequestForm("12.52.48.28"))
-        {
-            MaskedTextBox box = (MaskedTextBox)typeof(net2serial.IPrequestForm).GetField("maskedTextBoxBeamerIP", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog);
-            box.Text = "010000001005";
-            typeof(net2serial.IPrequestForm).GetMethod("buttonOK_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog, new object[] { null, EventArgs.Empty });
-            Assert.Equal("10.0.1.5", dialog.IP);
-        }
-        using (net2serial.IPrequestForm dialog = new net2serial.IPrequestForm("12.52.48.28"))
-        {
-            // Groups of fewer than three digits leave mask positions empty.
-            MaskedTextBox box = (MaskedTextBox)typeof(net2serial.IPrequestForm).GetField("maskedTextBoxBeamerIP", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog);
-            box.Text = "10 0  1  5";
-            typeof(net2serial.IPrequestForm).GetMethod("buttonOK_Click", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog, new object[] { null, EventArgs.Empty });
-            Assert.Equal("10.0.1.5", dialog.IP);
+            using (net2serial.IPrequestForm dialog = new net2serial.IPrequestForm("12.52.48.28"))
+            {
+                MaskedTextBox box = (MaskedTextBox)typeof(net2serial.IPrequestForm).GetField("maskedTextBoxBeamerIP", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(dialog);
+                Assert.Equal("012.052.048.028", box.Text);
+                box.Text = step[0];
+                typeof(net2serial.IPrequestForm).GetMethod(step[1], BindingFlags.NonPublic | BindingFlags.Instance).Invoke(dialog, new object[] { null, EventArgs.Empty });
+                Assert.Equal(step[2], dialog.IP);
+            }
         }
     }
 
