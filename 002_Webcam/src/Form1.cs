@@ -2,7 +2,6 @@ using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
-using System.Runtime.InteropServices.ComTypes;
 using System.Windows.Forms;
 using DirectShowLib;
 using WIAVIDEOLib;
@@ -199,47 +198,32 @@ namespace Webcam
 
         /// <summary>
         /// AppSettingsReader.GetValue throws when a key is missing or its value cannot be converted
-        /// to the requested type. All ten keys read here must therefore exist in the config. The
-        /// locals only supply that type.
+        /// to the requested type. All ten keys read here must therefore exist in the config.
         /// </summary>
         public void loadconfig()
         {   AppSettingsReader configurationAppSettings = new AppSettingsReader();
 
-            string IP = "";
-            ServerIP = IP;
-            ServerIP = (string)configurationAppSettings.GetValue("IP", IP.GetType());
+            ServerIP = (string)configurationAppSettings.GetValue("IP", typeof(string));
 
-            string Port = "";
-            ServerPort = Port;
-            ServerPort = (string)configurationAppSettings.GetValue("Port", Port.GetType());
+            ServerPort = (string)configurationAppSettings.GetValue("Port", typeof(string));
 
-            string dname = "";
-            devname = dname;
-            devname = (string)configurationAppSettings.GetValue("DeviceName", dname.GetType());
+            devname = (string)configurationAppSettings.GetValue("DeviceName", typeof(string));
 
-            int o = orientation;
             // Orientation must be 0..3, because the constructor uses it as the combo box index.
-            orientation = (int)configurationAppSettings.GetValue("Orientation", o.GetType());
+            orientation = (int)configurationAppSettings.GetValue("Orientation", typeof(int));
 
-            string savepath = "";
-            SavePath = savepath;
-            SavePath = (string)configurationAppSettings.GetValue("Path", savepath.GetType());
+            SavePath = (string)configurationAppSettings.GetValue("Path", typeof(string));
 
-            int width = ImgWidth;
-            ImgWidth = (int)configurationAppSettings.GetValue("Width", width.GetType());
+            ImgWidth = (int)configurationAppSettings.GetValue("Width", typeof(int));
 
-            int height = ImgHeight;
-            ImgHeight = (int)configurationAppSettings.GetValue("Height", height.GetType());
+            ImgHeight = (int)configurationAppSettings.GetValue("Height", typeof(int));
 
-            int exposuretime = ExposureTime;
             // These times are in milliseconds, since they are passed straight to Thread.Sleep.
-            ExposureTime = (int)configurationAppSettings.GetValue("ExposureTime", exposuretime.GetType());
+            ExposureTime = (int)configurationAppSettings.GetValue("ExposureTime", typeof(int));
 
-            int focustime = FocusTime;
-            FocusTime = (int)configurationAppSettings.GetValue("FocusTime", focustime.GetType());
+            FocusTime = (int)configurationAppSettings.GetValue("FocusTime", typeof(int));
 
-            int wbtime = WBTime;
-            WBTime = (int)configurationAppSettings.GetValue("WBTime", wbtime.GetType());
+            WBTime = (int)configurationAppSettings.GetValue("WBTime", typeof(int));
         }
 
         public Form1()
@@ -262,8 +246,7 @@ namespace Webcam
 
                 // Thread1 is a foreground thread because IsBackground is not set, so the process
                 // stays alive until MainLoop returns.
-                Thread Thread1 = new Thread(new ThreadStart(MainLoop));
-                this.Thread1 = Thread1;
+                this.Thread1 = new Thread(new ThreadStart(MainLoop));
 
                 this.textBox1.Text = this.ImgWidth.ToString();
                 this.textBox2.Text = this.ImgHeight.ToString();
@@ -286,7 +269,7 @@ namespace Webcam
                 this.doDisconnect = false;
                 this.doInit = false;
 
-                Thread1.Start();
+                this.Thread1.Start();
 
                 // The command timer starts last, once the fields, controls and thread are ready.
                 this.timer_CommandLoop.Enabled = true;
@@ -302,10 +285,9 @@ namespace Webcam
         /// <summary>
         /// Disposes the designer container, which owns both timers.
         /// </summary>
-        private void ds()
+        private void DisposeComponents()
         {
-            System.ComponentModel.IContainer container = this.components;
-            container?.Dispose();
+            this.components?.Dispose();
         }
 
         private void InitializeComponent()
@@ -1104,19 +1086,16 @@ namespace Webcam
                 // device as when the camera was opened.
                 DsDevice[] devicesOfCat = DsDevice.GetDevicesOfCat(FilterCategory.VideoInputDevice);
                 IBaseFilter devFilter = null;
-                IBindCtx pctx = null;
-                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, pctx, devicesOfCat[this.devid].Name, out devFilter));
-                IAMCameraControl iAMCameraControl1 = (IAMCameraControl)devFilter;
-                this.m_icc = iAMCameraControl1;
+                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, null, devicesOfCat[this.devid].Name, out devFilter));
+                this.m_icc = (IAMCameraControl)devFilter;
                 CameraControlFlags pFlag;
                 // Get only checks that the camera supports Zoom, because it throws if the camera
                 // does not. The value read is discarded.
-                DsError.ThrowExceptionForHR(iAMCameraControl1.Get(CameraControlProperty.Zoom, out _, out pFlag));
+                DsError.ThrowExceptionForHR(this.m_icc.Get(CameraControlProperty.Zoom, out _, out pFlag));
                 // The Zoom slider position (0..100) is sent as it is.
-                int num = this.m_icc.Set(CameraControlProperty.Zoom, this.trackBar1.Value, CameraControlFlags.Manual);
-                string Text = this.trackBar1.Value.ToString();
-                this.textBoxZoom.Text = Text;
-                DsError.ThrowExceptionForHR(num);
+                int hr = this.m_icc.Set(CameraControlProperty.Zoom, this.trackBar1.Value, CameraControlFlags.Manual);
+                this.textBoxZoom.Text = this.trackBar1.Value.ToString();
+                DsError.ThrowExceptionForHR(hr);
             }
         }
 
@@ -1126,19 +1105,15 @@ namespace Webcam
             {
                 DsDevice[] devicesOfCat = DsDevice.GetDevicesOfCat(FilterCategory.VideoInputDevice);
                 IBaseFilter devFilter = null;
-                IBindCtx pctx = null;
-                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, pctx, devicesOfCat[this.devid].Name, out devFilter));
-                IAMCameraControl iAMCameraControl1 = (IAMCameraControl)devFilter;
-                this.m_icc = iAMCameraControl1;
+                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, null, devicesOfCat[this.devid].Name, out devFilter));
+                this.m_icc = (IAMCameraControl)devFilter;
                 CameraControlFlags pFlag;
-                DsError.ThrowExceptionForHR(iAMCameraControl1.Get(CameraControlProperty.Exposure, out _, out pFlag));
+                DsError.ThrowExceptionForHR(this.m_icc.Get(CameraControlProperty.Exposure, out _, out pFlag));
                 // The flag from Get is passed back, so the camera keeps its current auto or manual
                 // mode. The value sent is the slider position times Exposurestep. Example:
                 // position -6 with step 2 sends -12.
                 this.m_icc.Set(CameraControlProperty.Exposure, this.trackBar2.Value * this.Exposurestep, pFlag);
-                int num = this.trackBar2.Value * this.Exposurestep;
-                string Text = num.ToString();
-                this.textBoxExposure.Text = Text;
+                this.textBoxExposure.Text = (this.trackBar2.Value * this.Exposurestep).ToString();
             }
         }
 
@@ -1148,19 +1123,15 @@ namespace Webcam
             {
                 DsDevice[] devicesOfCat = DsDevice.GetDevicesOfCat(FilterCategory.VideoInputDevice);
                 IBaseFilter devFilter = null;
-                IBindCtx pctx = null;
-                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, pctx, devicesOfCat[this.devid].Name, out devFilter));
-                IAMCameraControl iAMCameraControl1 = (IAMCameraControl)devFilter;
-                this.m_icc = iAMCameraControl1;
+                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, null, devicesOfCat[this.devid].Name, out devFilter));
+                this.m_icc = (IAMCameraControl)devFilter;
                 CameraControlFlags pFlag;
-                DsError.ThrowExceptionForHR(iAMCameraControl1.Get(CameraControlProperty.Focus, out _, out pFlag));
+                DsError.ThrowExceptionForHR(this.m_icc.Get(CameraControlProperty.Focus, out _, out pFlag));
                 // Focus is the slider position (0..40) times Focusstep, always in manual mode.
                 // Example: position 20 with step 5 sends 100.
-                int num2 = this.m_icc.Set(CameraControlProperty.Focus, this.trackBar3.Value * this.Focusstep, CameraControlFlags.Manual);
-                int num1 = this.trackBar3.Value * this.Focusstep;
-                string Text = num1.ToString();
-                this.textBoxFocus.Text = Text;
-                DsError.ThrowExceptionForHR(num2);
+                int hr = this.m_icc.Set(CameraControlProperty.Focus, this.trackBar3.Value * this.Focusstep, CameraControlFlags.Manual);
+                this.textBoxFocus.Text = (this.trackBar3.Value * this.Focusstep).ToString();
+                DsError.ThrowExceptionForHR(hr);
             }
         }
 
@@ -1170,18 +1141,14 @@ namespace Webcam
             {
                 DsDevice[] devicesOfCat = DsDevice.GetDevicesOfCat(FilterCategory.VideoInputDevice);
                 IBaseFilter devFilter = null;
-                IBindCtx pctx = null;
-                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, pctx, devicesOfCat[this.devid].Name, out devFilter));
-                IAMCameraControl iAMCameraControl1 = (IAMCameraControl)devFilter;
-                this.m_icc = iAMCameraControl1;
+                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, null, devicesOfCat[this.devid].Name, out devFilter));
+                this.m_icc = (IAMCameraControl)devFilter;
                 CameraControlFlags pFlag;
-                DsError.ThrowExceptionForHR(iAMCameraControl1.Get(CameraControlProperty.Pan, out _, out pFlag));
+                DsError.ThrowExceptionForHR(this.m_icc.Get(CameraControlProperty.Pan, out _, out pFlag));
                 // The Pan slider position (-27..27) is sent without scaling.
-                int num1 = this.m_icc.Set(CameraControlProperty.Pan, this.trackBar4.Value, CameraControlFlags.Manual);
-                int num2 = this.trackBar4.Value;
-                string Text = num2.ToString();
-                this.textBoxPan.Text = Text;
-                DsError.ThrowExceptionForHR(num1);
+                int hr = this.m_icc.Set(CameraControlProperty.Pan, this.trackBar4.Value, CameraControlFlags.Manual);
+                this.textBoxPan.Text = this.trackBar4.Value.ToString();
+                DsError.ThrowExceptionForHR(hr);
             }
         }
 
@@ -1191,24 +1158,20 @@ namespace Webcam
             {
                 DsDevice[] devicesOfCat = DsDevice.GetDevicesOfCat(FilterCategory.VideoInputDevice);
                 IBaseFilter devFilter = null;
-                IBindCtx pctx = null;
-                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, pctx, devicesOfCat[this.devid].Name, out devFilter));
-                IAMCameraControl iAMCameraControl1 = (IAMCameraControl)devFilter;
-                this.m_icc = iAMCameraControl1;
+                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, null, devicesOfCat[this.devid].Name, out devFilter));
+                this.m_icc = (IAMCameraControl)devFilter;
                 CameraControlFlags pFlag;
-                DsError.ThrowExceptionForHR(iAMCameraControl1.Get(CameraControlProperty.Tilt, out _, out pFlag));
+                DsError.ThrowExceptionForHR(this.m_icc.Get(CameraControlProperty.Tilt, out _, out pFlag));
                 // Tilt is the slider position (-16..16) times Tiltstep.
                 this.m_icc.Set(CameraControlProperty.Tilt, this.trackBar5.Value * this.Tiltstep, CameraControlFlags.Manual);
-                int num = this.trackBar5.Value * this.Tiltstep;
-                string Text = num.ToString();
-                this.textBoxTilt.Text = Text;
+                this.textBoxTilt.Text = (this.trackBar5.Value * this.Tiltstep).ToString();
             }
         }
 
         private void timer1_Tick(object sender, EventArgs e)
         {
             string path = null;
-            ((IWiaVideo)WiaVideoObj).TakePicture(ref path);
+            this.WiaVideoObj.TakePicture(ref path);
             FileInfo fileInfo = new FileInfo(path);
             Image previous = this.pictureBox1.Image;
             using (FileStream fileStream = new FileStream(path, FileMode.Open, FileAccess.Read))
@@ -1228,28 +1191,23 @@ namespace Webcam
             {
                 DsDevice[] devicesOfCat = DsDevice.GetDevicesOfCat(FilterCategory.VideoInputDevice);
                 IBaseFilter devFilter = null;
-                IBindCtx pctx = null;
-                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, pctx, devicesOfCat[this.devid].Name, out devFilter));
-                IAMCameraControl iAMCameraControl1 = (IAMCameraControl)devFilter;
-                this.m_icc = iAMCameraControl1;
+                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, null, devicesOfCat[this.devid].Name, out devFilter));
+                this.m_icc = (IAMCameraControl)devFilter;
                 CameraControlFlags pFlag;
-                DsError.ThrowExceptionForHR(iAMCameraControl1.Get(CameraControlProperty.Iris, out _, out pFlag));
+                DsError.ThrowExceptionForHR(this.m_icc.Get(CameraControlProperty.Iris, out _, out pFlag));
                 // The Iris slider position (-100..100) is sent without scaling.
-                int num1 = this.m_icc.Set(CameraControlProperty.Iris, this.trackBar6.Value, CameraControlFlags.Manual);
-                int num2 = this.trackBar6.Value;
-                string Text = num2.ToString();
-                this.textBoxIris.Text = Text;
-                DsError.ThrowExceptionForHR(num1);
+                int hr = this.m_icc.Set(CameraControlProperty.Iris, this.trackBar6.Value, CameraControlFlags.Manual);
+                this.textBoxIris.Text = this.trackBar6.Value.ToString();
+                DsError.ThrowExceptionForHR(hr);
             }
         }
 
         private void button5_Click(object sender, EventArgs e)
         {
-            FolderBrowserDialog folderBrowserDialog1 = new FolderBrowserDialog();
-            this.folderBrowserDialog1 = folderBrowserDialog1;
+            this.folderBrowserDialog1 = new FolderBrowserDialog();
             // The new dialog replaces the designer one and opens at the path shown, so Cancel
             // keeps it. Capture later reads its SelectedPath.
-            folderBrowserDialog1.SelectedPath = this.textBoxpath.Text;
+            this.folderBrowserDialog1.SelectedPath = this.textBoxpath.Text;
             if (this.folderBrowserDialog1.ShowDialog() == DialogResult.OK)
             {
                 this.textBoxpath.Text = this.folderBrowserDialog1.SelectedPath;
@@ -1260,7 +1218,7 @@ namespace Webcam
         {
             // Returns 2 when no camera is open or no sample buffer exists, and 0 once the JPEG has
             // been written.
-            int num1 = 2;
+            int status = 2;
             if (this.devid != -1 && this.buffer != IntPtr.Zero)
             {
                 // buffersize is passed in as the byte size of buffer and comes back as the number
@@ -1275,14 +1233,12 @@ namespace Webcam
                 // Example: width 641 at 24 bits gives 1923+3=1926, masked to 1924, while width 640
                 // gives 1920 unchanged. Bit counts that are not whole bytes fall back to a stride
                 // equal to Width.
-                if (bitCount != 0 && 0 == (short)(bitCount & 7))
-                    stride = bitmap_Info_header.Width * ((int)bitCount / 8) + 3 & -4;
+                if (bitCount != 0 && 0 == (bitCount & 7))
+                    stride = bitmap_Info_header.Width * (bitCount / 8) + 3 & -4;
                 else
                     stride = bitmap_Info_header.Width;
-                Bitmap bitmap1 = this.frame;
-                if (bitmap1 != null)
-                    bitmap1.Dispose();
-                bitmap_Info_header  = this.Bitmap_Info_header;
+                if (this.frame != null)
+                    this.frame.Dispose();
                 switch (bitmap_Info_header.BitCount)
                 {
                     case 8:
@@ -1323,9 +1279,9 @@ namespace Webcam
                 // This always writes Bild.jpg into folderBrowserDialog1.SelectedPath and replaces
                 // the previous capture. The text box path is not read here.
                 this.frame.Save(Path.Combine(this.folderBrowserDialog1.SelectedPath, "Bild.jpg"), ImageFormat.Jpeg);
-                num1 = 0;
+                status = 0;
             }
-            return num1;
+            return status;
         }
 
         public Bitmap Capture_wo_Save()
@@ -1337,35 +1293,35 @@ namespace Webcam
             {
                 this.sampGrabber.GetCurrentBuffer(ref this.buffersize, this.buffer);
                 int width;
-                int num;
+                int stride;
                 BitmapInfoHeader bitmap_Info_header  = this.Bitmap_Info_header;
                 short bitCount = bitmap_Info_header.BitCount;
-                if (bitCount != 0 && 0 == (short)(bitCount & 7))
+                if (bitCount != 0 && 0 == (bitCount & 7))
                 {
                     width = bitmap_Info_header.Width;
-                    num = (int)bitCount / 8 * width + 3 & -4;
+                    stride = bitCount / 8 * width + 3 & -4;
                 }
                 else
                 {
                     width = bitmap_Info_header.Width;
-                    num = width;
+                    stride = width;
                 }
                 switch (bitCount)
                 {
                     case 8:
-                        bitmap = new Bitmap(width, bitmap_Info_header.Height, num, PixelFormat.Format8bppIndexed, this.buffer);
+                        bitmap = new Bitmap(width, bitmap_Info_header.Height, stride, PixelFormat.Format8bppIndexed, this.buffer);
                         break;
                     case 16:
-                        bitmap = new Bitmap(width, bitmap_Info_header.Height, num, PixelFormat.Format16bppRgb565, this.buffer);
+                        bitmap = new Bitmap(width, bitmap_Info_header.Height, stride, PixelFormat.Format16bppRgb565, this.buffer);
                         break;
                     case 24:
-                        bitmap = new Bitmap(width, bitmap_Info_header.Height, num, PixelFormat.Format24bppRgb, this.buffer);
+                        bitmap = new Bitmap(width, bitmap_Info_header.Height, stride, PixelFormat.Format24bppRgb, this.buffer);
                         break;
                     case 32:
-                        bitmap = new Bitmap(width, bitmap_Info_header.Height, num, PixelFormat.Format32bppArgb, this.buffer);
+                        bitmap = new Bitmap(width, bitmap_Info_header.Height, stride, PixelFormat.Format32bppArgb, this.buffer);
                         break;
                     default:
-                        bitmap = new Bitmap(width, bitmap_Info_header.Height, num, PixelFormat.Format24bppRgb, this.buffer);
+                        bitmap = new Bitmap(width, bitmap_Info_header.Height, stride, PixelFormat.Format24bppRgb, this.buffer);
                         break;
                 }
                 // Only a 180-degree turn is applied here, whatever orientation is selected. The
@@ -1382,7 +1338,7 @@ namespace Webcam
             this.Capture();
             // When Capture returns 2, frame is left as before, either the previous capture or
             // null.
-            this.pictureBox2.Image = (Image)this.frame;
+            this.pictureBox2.Image = this.frame;
         }
 
         public void DisconnectWebcam()
@@ -1408,16 +1364,14 @@ namespace Webcam
             {
                 DsDevice[] devicesOfCat = DsDevice.GetDevicesOfCat(FilterCategory.VideoInputDevice);
                 IBaseFilter devFilter = null;
-                IBindCtx pctx = null;
-                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, pctx, devicesOfCat[this.devid].Name, out devFilter));
-                IAMCameraControl iAMCameraControl1 = (IAMCameraControl)devFilter;
-                this.m_icc = iAMCameraControl1;
+                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, null, devicesOfCat[this.devid].Name, out devFilter));
+                this.m_icc = (IAMCameraControl)devFilter;
                 int pLValue;
                 CameraControlFlags pFlag;
-                DsError.ThrowExceptionForHR(iAMCameraControl1.Get(CameraControlProperty.Exposure, out pLValue, out pFlag));
+                DsError.ThrowExceptionForHR(this.m_icc.Get(CameraControlProperty.Exposure, out pLValue, out pFlag));
                 // Switches Exposure between Auto and Manual, keeping its current value. The
                 // HRESULT is checked only after the slider and text box have been updated.
-                int num2 = this.checkBox1.Checked ? this.m_icc.Set(CameraControlProperty.Exposure, pLValue, CameraControlFlags.Auto) : this.m_icc.Set(CameraControlProperty.Exposure, pLValue, CameraControlFlags.Manual);
+                int hr = this.checkBox1.Checked ? this.m_icc.Set(CameraControlProperty.Exposure, pLValue, CameraControlFlags.Auto) : this.m_icc.Set(CameraControlProperty.Exposure, pLValue, CameraControlFlags.Manual);
                 if (this.checkBox1.Checked)
                 {
                     this.trackBar2.Enabled = false;
@@ -1427,12 +1381,10 @@ namespace Webcam
                     // Integer division truncates toward zero. Example: value -7 with step 2 puts
                     // the slider at -3, while the text box shows -7.
                     this.trackBar2.Value = pLValue / this.Exposurestep;
-                    int num1 = pLValue;
-                    string Text = num1.ToString();
-                    this.textBoxExposure.Text = Text;
+                    this.textBoxExposure.Text = pLValue.ToString();
                     this.trackBar2.Enabled = true;
                 }
-                DsError.ThrowExceptionForHR(num2);
+                DsError.ThrowExceptionForHR(hr);
             }
         }
 
@@ -1442,19 +1394,17 @@ namespace Webcam
         /// </summary>
         public int Exposure()
         {
-            int num1 = 2;
+            int status = 2;
             if (this.devid != -1)
             {
                 DsDevice[] devicesOfCat = DsDevice.GetDevicesOfCat(FilterCategory.VideoInputDevice);
                 IBaseFilter devFilter = null;
-                IBindCtx pctx = null;
-                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, pctx, devicesOfCat[this.devid].Name, out devFilter));
-                IAMCameraControl iAmCameraControl1 = (IAMCameraControl)devFilter;
-                this.m_icc = iAmCameraControl1;
-                num1 = 1;
+                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, null, devicesOfCat[this.devid].Name, out devFilter));
+                this.m_icc = (IAMCameraControl)devFilter;
+                status = 1;
                 int pLValue;
                 CameraControlFlags pFlag;
-                if (iAmCameraControl1.Get(CameraControlProperty.Exposure, out pLValue, out pFlag) == 0)
+                if (this.m_icc.Get(CameraControlProperty.Exposure, out pLValue, out pFlag) == 0)
                 {
                     this.m_icc.Set(CameraControlProperty.Exposure, pLValue, CameraControlFlags.Auto);
                     Thread.Sleep(this.ExposureTime);
@@ -1462,14 +1412,12 @@ namespace Webcam
                     // it.
                     if (this.m_icc.Get(CameraControlProperty.Exposure, out pLValue, out pFlag) == 0 && this.m_icc.Set(CameraControlProperty.Exposure, pLValue, CameraControlFlags.Manual) == 0)
                     {
-                        int num2 = pLValue;
-                        string Text = num2.ToString();
-                        this.textBoxExposure.Text = Text;
-                        num1 = 0;
+                        this.textBoxExposure.Text = pLValue.ToString();
+                        status = 0;
                     }
                 }
             }
-            return num1;
+            return status;
         }
 
         /// <summary>
@@ -1481,13 +1429,11 @@ namespace Webcam
             {
                 DsDevice[] devicesOfCat = DsDevice.GetDevicesOfCat(FilterCategory.VideoInputDevice);
                 IBaseFilter devFilter = null;
-                IBindCtx pctx = null;
-                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, pctx, devicesOfCat[this.devid].Name, out devFilter));
-                IAMCameraControl iAmCameraControl1 = (IAMCameraControl)devFilter;
-                this.m_icc = iAmCameraControl1;
+                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, null, devicesOfCat[this.devid].Name, out devFilter));
+                this.m_icc = (IAMCameraControl)devFilter;
                 int pLValue;
                 CameraControlFlags pFlag;
-                if (iAmCameraControl1.Get(CameraControlProperty.Focus, out pLValue, out pFlag) == 0)
+                if (this.m_icc.Get(CameraControlProperty.Focus, out pLValue, out pFlag) == 0)
                     this.m_icc.Set(CameraControlProperty.Focus, pLValue, CameraControlFlags.Manual);
             }
         }
@@ -1502,13 +1448,11 @@ namespace Webcam
             {
                 DsDevice[] devicesOfCat = DsDevice.GetDevicesOfCat(FilterCategory.VideoInputDevice);
                 IBaseFilter devFilter = null;
-                IBindCtx pctx = null;
-                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, pctx, devicesOfCat[this.devid].Name, out devFilter));
-                IAMCameraControl iAmCameraControl1 = (IAMCameraControl)devFilter;
-                this.m_icc = iAmCameraControl1;
+                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, null, devicesOfCat[this.devid].Name, out devFilter));
+                this.m_icc = (IAMCameraControl)devFilter;
                 int pLValue;
                 CameraControlFlags pFlag;
-                if (iAmCameraControl1.Get(CameraControlProperty.Exposure, out pLValue, out pFlag) == 0)
+                if (this.m_icc.Get(CameraControlProperty.Exposure, out pLValue, out pFlag) == 0)
                     this.m_icc.Set(CameraControlProperty.Exposure, pLValue, CameraControlFlags.Manual);
             }
         }
@@ -1523,14 +1467,12 @@ namespace Webcam
             {
                 DsDevice[] devicesOfCat = DsDevice.GetDevicesOfCat(FilterCategory.VideoInputDevice);
                 IBaseFilter devFilter = null;
-                IBindCtx pctx = null;
-                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, pctx, devicesOfCat[this.devid].Name, out devFilter));
-                IAMVideoProcAmp iAmVideoProcAmp1 = (IAMVideoProcAmp)devFilter;
-                this.m_ivpa = iAmVideoProcAmp1;
-                int flags;
+                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, null, devicesOfCat[this.devid].Name, out devFilter));
+                this.m_ivpa = (IAMVideoProcAmp)devFilter;
+                int pLValue;
                 VideoProcAmpFlags pLFlags;
-                if (iAmVideoProcAmp1.Get(VideoProcAmpProperty.WhiteBalance, out flags, out pLFlags) == 0)
-                    this.m_ivpa.Set(VideoProcAmpProperty.WhiteBalance, flags, VideoProcAmpFlags.Manual);
+                if (this.m_ivpa.Get(VideoProcAmpProperty.WhiteBalance, out pLValue, out pLFlags) == 0)
+                    this.m_ivpa.Set(VideoProcAmpProperty.WhiteBalance, pLValue, VideoProcAmpFlags.Manual);
             }
         }
 
@@ -1540,45 +1482,41 @@ namespace Webcam
         /// </summary>
         public int Focus()
         {
-            int num1 = 2;
+            int status = 2;
             if (this.devid != -1)
             {
                 DsDevice[] devicesOfCat = DsDevice.GetDevicesOfCat(FilterCategory.VideoInputDevice);
                 IBaseFilter devFilter = null;
-                IBindCtx pctx = null;
-                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, pctx, devicesOfCat[this.devid].Name, out devFilter));
-                IAMCameraControl iAmCameraControl1 = (IAMCameraControl)devFilter;
-                this.m_icc = iAmCameraControl1;
+                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, null, devicesOfCat[this.devid].Name, out devFilter));
+                this.m_icc = (IAMCameraControl)devFilter;
                 int pLValue;
                 CameraControlFlags pFlag;
-                if (iAmCameraControl1.Get(CameraControlProperty.Focus, out pLValue, out pFlag) != 0)
+                if (this.m_icc.Get(CameraControlProperty.Focus, out pLValue, out pFlag) != 0)
                 {
-                    num1 = 3;
+                    status = 3;
                 }
                 else
                 {
                     if (this.m_icc.Set(CameraControlProperty.Focus, pLValue, CameraControlFlags.Auto) != 0)
                     {
-                        num1 = 3;
+                        status = 3;
                     }
                     else
                     {
                         Thread.Sleep(this.FocusTime);
                         if (this.m_icc.Get(CameraControlProperty.Focus, out pLValue, out pFlag) != 0 || this.m_icc.Set(CameraControlProperty.Focus, pLValue, CameraControlFlags.Manual) != 0)
                         {
-                            num1 = 3;
+                            status = 3;
                         }
                         else
                         {
-                            int num2 = pLValue;
-                            string Text = num2.ToString();
-                            this.textBoxFocus.Text = Text;
-                            num1 = 0;
+                            this.textBoxFocus.Text = pLValue.ToString();
+                            status = 0;
                         }
                     }
                 }
             }
-            return num1;
+            return status;
         }
 
         /// <summary>
@@ -1587,45 +1525,41 @@ namespace Webcam
         /// </summary>
         public int WhiteBalance()
         {
-            int num1 = 2;
+            int status = 2;
             if (this.devid != -1)
             {
                 DsDevice[] devicesOfCat = DsDevice.GetDevicesOfCat(FilterCategory.VideoInputDevice);
                 IBaseFilter devFilter = null;
-                IBindCtx pctx = null;
-                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, pctx, devicesOfCat[this.devid].Name, out devFilter));
-                IAMVideoProcAmp iAmVideoProcAmp1 = (IAMVideoProcAmp)devFilter;
-                this.m_ivpa = iAmVideoProcAmp1;
+                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, null, devicesOfCat[this.devid].Name, out devFilter));
+                this.m_ivpa = (IAMVideoProcAmp)devFilter;
                 int pLValue;
                 VideoProcAmpFlags pLFlags;
-                if (iAmVideoProcAmp1.Get(VideoProcAmpProperty.WhiteBalance, out pLValue, out pLFlags) != 0)
+                if (this.m_ivpa.Get(VideoProcAmpProperty.WhiteBalance, out pLValue, out pLFlags) != 0)
                 {
-                    num1 = 3;
+                    status = 3;
                 }
                 else
                 {
                     if (this.m_ivpa.Set(VideoProcAmpProperty.WhiteBalance, pLValue, VideoProcAmpFlags.Auto) != 0)
                     {
-                        num1 = 3;
+                        status = 3;
                     }
                     else
                     {
                         Thread.Sleep(this.WBTime);
                         if (this.m_ivpa.Get(VideoProcAmpProperty.WhiteBalance, out pLValue, out pLFlags) != 0 || this.m_ivpa.Set(VideoProcAmpProperty.WhiteBalance, pLValue, VideoProcAmpFlags.Manual) != 0)
                         {
-                            num1 = 3;
+                            status = 3;
                         }
                         else
                         {
-                            int num2 = pLValue;
-                            string Text = num2.ToString();
-                            this.textBoxWhiteBalance.Text = Text;
-                            num1 = 0;
+                            this.textBoxWhiteBalance.Text = pLValue.ToString();
+                            status = 0;
                         }
                     }
                 }
             }
-            return num1;
+            return status;
         }
 
         /// <summary>
@@ -1648,7 +1582,7 @@ namespace Webcam
                     // means a device call failed, and 2 means no camera or no buffer.
                     this.ReturnStatus = this.Capture();
                     if (this.ReturnStatus == 0)
-                        this.pictureBox2.Image = (Image)this.frame;
+                        this.pictureBox2.Image = this.frame;
                     this.doCapture = false;
                     this.inProgress = false;
                 }
@@ -1704,39 +1638,37 @@ namespace Webcam
         /// </summary>
         public int[] computeHistogram(Bitmap img)
         {
-            int[] numArray = new int[256];
-            for (int index1 = 0; index1 < img.Size.Width; ++index1)
+            int[] histogram = new int[256];
+            for (int x = 0; x < img.Size.Width; ++x)
             {
-                for (int index2 = 0; index2 < img.Size.Height; ++index2)
+                for (int y = 0; y < img.Size.Height; ++y)
                 {
-                    Color pixel = img.GetPixel(index1, index2);
+                    Color pixel = img.GetPixel(x, y);
                     // The luma weights 0.3+0.59+0.11 sum to 1.0, so the index stays within 0..255.
                     // The value is truncated, not rounded. Example: R=200, G=100, B=50 gives
                     // 60+59+5.5=124.5, which is counted in bin 124.
-                    int index3 = (int)((uint)pixel.R * 0.3 + (uint)pixel.G * 0.59 + (uint)pixel.B * 0.11);
-                    ++numArray[index3];
+                    int luma = (int)(pixel.R * 0.3 + pixel.G * 0.59 + pixel.B * 0.11);
+                    ++histogram[luma];
                 }
             }
-            return numArray;
+            return histogram;
         }
 
         public int SW_Exposure()
         {
-            int num1 = 2;
+            int status = 2;
             if (this.devid != -1)
             {
                 DsDevice[] devicesOfCat = DsDevice.GetDevicesOfCat(FilterCategory.VideoInputDevice);
                 IBaseFilter devFilter = null;
-                IBindCtx pctx = null;
-                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, pctx, devicesOfCat[this.devid].Name, out devFilter));
-                IAMCameraControl iAmCameraControl1 = (IAMCameraControl)devFilter;
-                this.m_icc = iAmCameraControl1;
+                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, null, devicesOfCat[this.devid].Name, out devFilter));
+                this.m_icc = (IAMCameraControl)devFilter;
                 // Returns 2 when no camera is open and 0 otherwise, whether or not the Exposure
                 // property could be read.
-                num1 = 0;
+                status = 0;
                 int pLValue;
                 CameraControlFlags pFlag;
-                if (iAmCameraControl1.Get(CameraControlProperty.Exposure, out pLValue, out pFlag) == 0)
+                if (this.m_icc.Get(CameraControlProperty.Exposure, out pLValue, out pFlag) == 0)
                 {
                     while (true)
                     {
@@ -1744,32 +1676,30 @@ namespace Webcam
                         // new exposure before the next measurement.
                         Thread.Sleep(200);
                         Bitmap img = this.Capture_wo_Save();
-                        int[] numArray = this.computeHistogram(img);
-                        double num2 = 0.0;
+                        int[] histogram = this.computeHistogram(img);
+                        double mean = 0.0;
                         for (int index = 0; index < 256; ++index)
-                            num2 += (double)numArray[index] * (double)index / (double)(img.Size.Height * img.Size.Width);
+                            mean += (double)histogram[index] * index / (img.Size.Height * img.Size.Width);
                         img.Dispose();
-                        int num3 = (int)num2;
-                        this.textBoxMean.Text = num3.ToString();
+                        int meanValue = (int)mean;
+                        this.textBoxMean.Text = meanValue.ToString();
                         // The target band is 96..138. Below it exposure rises by one step, and
                         // above it exposure falls by one step. The loop ends once the mean is
                         // inside the band or the matching limit (Exposuremax or Exposuremin) is
                         // reached. Example: mean 80 with pLValue -8 and step 1 sets -7, then the
                         // frame is measured again.
-                        if (num3 < 96 && this.Exposuremax > pLValue)
+                        if (meanValue < 96 && this.Exposuremax > pLValue)
                         {
                             pLValue += this.Exposurestep;
                         }
                         else
                         {
-                            if (num3 <= 138 || this.Exposuremin >= pLValue)
+                            if (meanValue <= 138 || this.Exposuremin >= pLValue)
                                 break;
                             pLValue -= this.Exposurestep;
                         }
                         this.m_icc.Set(CameraControlProperty.Exposure, pLValue, pFlag);
-                        int num4 = pLValue;
-                        string Text = num4.ToString();
-                        this.textBoxExposure.Text = Text;
+                        this.textBoxExposure.Text = pLValue.ToString();
                         this.trackBar2.Value = pLValue / this.Exposurestep;
                         // This loop runs on the UI thread. DoEvents lets the text boxes repaint
                         // between steps, and it also lets other UI events, including timer ticks
@@ -1778,7 +1708,7 @@ namespace Webcam
                     }
                 }
             }
-            return num1;
+            return status;
         }
 
         private void button8_Click(object sender, EventArgs e) => this.SW_Exposure();
@@ -1789,14 +1719,12 @@ namespace Webcam
             {
                 DsDevice[] devicesOfCat = DsDevice.GetDevicesOfCat(FilterCategory.VideoInputDevice);
                 IBaseFilter devFilter = null;
-                IBindCtx pctx = null;
-                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, pctx, devicesOfCat[this.devid].Name, out devFilter));
-                IAMCameraControl iAMCameraControl1 = (IAMCameraControl)devFilter;
-                this.m_icc = iAMCameraControl1;
+                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, null, devicesOfCat[this.devid].Name, out devFilter));
+                this.m_icc = (IAMCameraControl)devFilter;
                 int pLValue;
                 CameraControlFlags pFlag;
-                DsError.ThrowExceptionForHR(iAMCameraControl1.Get(CameraControlProperty.Focus, out pLValue, out pFlag));
-                int num2 = this.checkBox2.Checked ? this.m_icc.Set(CameraControlProperty.Focus, pLValue, CameraControlFlags.Auto) : this.m_icc.Set(CameraControlProperty.Focus, pLValue, CameraControlFlags.Manual);
+                DsError.ThrowExceptionForHR(this.m_icc.Get(CameraControlProperty.Focus, out pLValue, out pFlag));
+                int hr = this.checkBox2.Checked ? this.m_icc.Set(CameraControlProperty.Focus, pLValue, CameraControlFlags.Auto) : this.m_icc.Set(CameraControlProperty.Focus, pLValue, CameraControlFlags.Manual);
                 if (this.checkBox2.Checked)
                 {
                     this.trackBar3.Enabled = false;
@@ -1804,12 +1732,10 @@ namespace Webcam
                 else
                 {
                     this.trackBar3.Value = pLValue / this.Focusstep;
-                    int num1 = pLValue;
-                    string Text = num1.ToString();
-                    this.textBoxFocus.Text = Text;
+                    this.textBoxFocus.Text = pLValue.ToString();
                     this.trackBar3.Enabled = true;
                 }
-                DsError.ThrowExceptionForHR(num2);
+                DsError.ThrowExceptionForHR(hr);
             }
         }
 
@@ -1819,22 +1745,17 @@ namespace Webcam
             {
                 DsDevice[] devicesOfCat = DsDevice.GetDevicesOfCat(FilterCategory.VideoInputDevice);
                 IBaseFilter devFilter = null;
-                IBindCtx pctx = null;
-                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, pctx, devicesOfCat[this.devid].Name, out devFilter));
-                IAMVideoProcAmp iAmVideoProcAmp1 = (IAMVideoProcAmp)devFilter;
-                this.m_ivpa = iAmVideoProcAmp1;
-                int flags;
+                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, null, devicesOfCat[this.devid].Name, out devFilter));
+                this.m_ivpa = (IAMVideoProcAmp)devFilter;
                 VideoProcAmpFlags pLFlags;
                 // Get only checks support. If White Balance cannot be read, nothing is sent and
                 // the text box is left unchanged. The value sent is the slider position times
                 // WBstep.
-                if (iAmVideoProcAmp1.Get(VideoProcAmpProperty.WhiteBalance, out flags, out pLFlags) == 0)
+                if (this.m_ivpa.Get(VideoProcAmpProperty.WhiteBalance, out _, out pLFlags) == 0)
                 {
-                    int num1 = this.m_ivpa.Set(VideoProcAmpProperty.WhiteBalance, this.trackBar7.Value * this.WBstep, VideoProcAmpFlags.Manual);
-                    int num2 = this.trackBar7.Value * this.WBstep;
-                    string Text = num2.ToString();
-                    this.textBoxWhiteBalance.Text = Text;
-                    DsError.ThrowExceptionForHR(num1);
+                    int hr = this.m_ivpa.Set(VideoProcAmpProperty.WhiteBalance, this.trackBar7.Value * this.WBstep, VideoProcAmpFlags.Manual);
+                    this.textBoxWhiteBalance.Text = (this.trackBar7.Value * this.WBstep).ToString();
+                    DsError.ThrowExceptionForHR(hr);
                 }
             }
         }
@@ -1845,14 +1766,12 @@ namespace Webcam
             {
                 DsDevice[] devicesOfCat = DsDevice.GetDevicesOfCat(FilterCategory.VideoInputDevice);
                 IBaseFilter devFilter = null;
-                IBindCtx pctx = null;
-                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, pctx, devicesOfCat[this.devid].Name, out devFilter));
-                IAMVideoProcAmp iAmVideoProcAmp1 = (IAMVideoProcAmp)devFilter;
-                this.m_ivpa = iAmVideoProcAmp1;
+                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, null, devicesOfCat[this.devid].Name, out devFilter));
+                this.m_ivpa = (IAMVideoProcAmp)devFilter;
                 int pLValue;
                 VideoProcAmpFlags pLFlags;
-                DsError.ThrowExceptionForHR(iAmVideoProcAmp1.Get(VideoProcAmpProperty.WhiteBalance, out pLValue, out pLFlags));
-                int num2 = this.checkBoxAutoWhiteBalance.Checked ? this.m_ivpa.Set(VideoProcAmpProperty.WhiteBalance, pLValue, VideoProcAmpFlags.Auto) : this.m_ivpa.Set(VideoProcAmpProperty.WhiteBalance, pLValue, VideoProcAmpFlags.Manual);
+                DsError.ThrowExceptionForHR(this.m_ivpa.Get(VideoProcAmpProperty.WhiteBalance, out pLValue, out pLFlags));
+                int hr = this.checkBoxAutoWhiteBalance.Checked ? this.m_ivpa.Set(VideoProcAmpProperty.WhiteBalance, pLValue, VideoProcAmpFlags.Auto) : this.m_ivpa.Set(VideoProcAmpProperty.WhiteBalance, pLValue, VideoProcAmpFlags.Manual);
                 if (this.checkBoxAutoWhiteBalance.Checked)
                 {
                     this.trackBar7.Enabled = false;
@@ -1861,12 +1780,10 @@ namespace Webcam
                 {
                     // Integer division truncates toward zero, as for exposure.
                     this.trackBar7.Value = pLValue / this.WBstep;
-                    int num1 = pLValue;
-                    string Text = num1.ToString();
-                    this.textBoxWhiteBalance.Text = Text;
+                    this.textBoxWhiteBalance.Text = pLValue.ToString();
                     this.trackBar7.Enabled = true;
                 }
-                DsError.ThrowExceptionForHR(num2);
+                DsError.ThrowExceptionForHR(hr);
             }
         }
 
@@ -1876,20 +1793,15 @@ namespace Webcam
             {
                 DsDevice[] devicesOfCat = DsDevice.GetDevicesOfCat(FilterCategory.VideoInputDevice);
                 IBaseFilter devFilter = null;
-                IBindCtx pctx = null;
-                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, pctx, devicesOfCat[this.devid].Name, out devFilter));
-                IAMVideoProcAmp iAmVideoProcAmp1 = (IAMVideoProcAmp)devFilter;
-                this.m_ivpa = iAmVideoProcAmp1;
-                int flags;
+                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, null, devicesOfCat[this.devid].Name, out devFilter));
+                this.m_ivpa = (IAMVideoProcAmp)devFilter;
                 VideoProcAmpFlags pLFlags;
                 // Same support check and scaling with BLstep.
-                if (iAmVideoProcAmp1.Get(VideoProcAmpProperty.BacklightCompensation, out flags, out pLFlags) == 0)
+                if (this.m_ivpa.Get(VideoProcAmpProperty.BacklightCompensation, out _, out pLFlags) == 0)
                 {
-                    int num1 = this.m_ivpa.Set(VideoProcAmpProperty.BacklightCompensation, this.trackBar8.Value * this.BLstep, VideoProcAmpFlags.Manual);
-                    int num2 = this.trackBar8.Value * this.BLstep;
-                    string Text = num2.ToString();
-                    this.textBoxBackLight.Text = Text;
-                    DsError.ThrowExceptionForHR(num1);
+                    int hr = this.m_ivpa.Set(VideoProcAmpProperty.BacklightCompensation, this.trackBar8.Value * this.BLstep, VideoProcAmpFlags.Manual);
+                    this.textBoxBackLight.Text = (this.trackBar8.Value * this.BLstep).ToString();
+                    DsError.ThrowExceptionForHR(hr);
                 }
             }
         }
@@ -1900,20 +1812,15 @@ namespace Webcam
             {
                 DsDevice[] devicesOfCat = DsDevice.GetDevicesOfCat(FilterCategory.VideoInputDevice);
                 IBaseFilter devFilter = null;
-                IBindCtx pctx = null;
-                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, pctx, devicesOfCat[this.devid].Name, out devFilter));
-                IAMVideoProcAmp iAmVideoProcAmp1 = (IAMVideoProcAmp)devFilter;
-                this.m_ivpa = iAmVideoProcAmp1;
-                int flags;
+                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, null, devicesOfCat[this.devid].Name, out devFilter));
+                this.m_ivpa = (IAMVideoProcAmp)devFilter;
                 VideoProcAmpFlags pLFlags;
                 // Same support check and scaling with Brightstep.
-                if (iAmVideoProcAmp1.Get(VideoProcAmpProperty.Brightness, out flags, out pLFlags) == 0)
+                if (this.m_ivpa.Get(VideoProcAmpProperty.Brightness, out _, out pLFlags) == 0)
                 {
-                    int num1 = this.m_ivpa.Set(VideoProcAmpProperty.Brightness, this.trackBar11.Value * this.Brightstep, VideoProcAmpFlags.Manual);
-                    int num2 = this.trackBar11.Value * this.Brightstep;
-                    string Text = num2.ToString();
-                    this.textBoxBrightness.Text = Text;
-                    DsError.ThrowExceptionForHR(num1);
+                    int hr = this.m_ivpa.Set(VideoProcAmpProperty.Brightness, this.trackBar11.Value * this.Brightstep, VideoProcAmpFlags.Manual);
+                    this.textBoxBrightness.Text = (this.trackBar11.Value * this.Brightstep).ToString();
+                    DsError.ThrowExceptionForHR(hr);
                 }
             }
         }
@@ -1924,20 +1831,15 @@ namespace Webcam
             {
                 DsDevice[] devicesOfCat = DsDevice.GetDevicesOfCat(FilterCategory.VideoInputDevice);
                 IBaseFilter devFilter = null;
-                IBindCtx pctx = null;
-                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, pctx, devicesOfCat[this.devid].Name, out devFilter));
-                IAMVideoProcAmp iAmVideoProcAmp1 = (IAMVideoProcAmp)devFilter;
-                this.m_ivpa = iAmVideoProcAmp1;
-                int flags;
+                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, null, devicesOfCat[this.devid].Name, out devFilter));
+                this.m_ivpa = (IAMVideoProcAmp)devFilter;
                 VideoProcAmpFlags pLFlags;
                 // Same support check and scaling with Contraststep.
-                if (iAmVideoProcAmp1.Get(VideoProcAmpProperty.Contrast, out flags, out pLFlags) == 0)
+                if (this.m_ivpa.Get(VideoProcAmpProperty.Contrast, out _, out pLFlags) == 0)
                 {
-                    int num1 = this.m_ivpa.Set(VideoProcAmpProperty.Contrast, this.trackBar9.Value * this.Contraststep, VideoProcAmpFlags.Manual);
-                    int num2 = this.trackBar9.Value * this.Contraststep;
-                    string Text = num2.ToString();
-                    this.textBoxContrast.Text = Text;
-                    DsError.ThrowExceptionForHR(num1);
+                    int hr = this.m_ivpa.Set(VideoProcAmpProperty.Contrast, this.trackBar9.Value * this.Contraststep, VideoProcAmpFlags.Manual);
+                    this.textBoxContrast.Text = (this.trackBar9.Value * this.Contraststep).ToString();
+                    DsError.ThrowExceptionForHR(hr);
                 }
             }
         }
@@ -1948,20 +1850,15 @@ namespace Webcam
             {
                 DsDevice[] devicesOfCat = DsDevice.GetDevicesOfCat(FilterCategory.VideoInputDevice);
                 IBaseFilter devFilter = null;
-                IBindCtx pctx = null;
-                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, pctx, devicesOfCat[this.devid].Name, out devFilter));
-                IAMVideoProcAmp iAmVideoProcAmp1 = (IAMVideoProcAmp)devFilter;
-                this.m_ivpa = iAmVideoProcAmp1;
-                int flags;
+                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, null, devicesOfCat[this.devid].Name, out devFilter));
+                this.m_ivpa = (IAMVideoProcAmp)devFilter;
                 VideoProcAmpFlags pLFlags;
                 // Same support check and scaling with Saturationstep.
-                if (iAmVideoProcAmp1.Get(VideoProcAmpProperty.Saturation, out flags, out pLFlags) == 0)
+                if (this.m_ivpa.Get(VideoProcAmpProperty.Saturation, out _, out pLFlags) == 0)
                 {
-                    int num1 = this.m_ivpa.Set(VideoProcAmpProperty.Saturation, this.trackBar10.Value * this.Saturationstep, VideoProcAmpFlags.Manual);
-                    int num2 = this.trackBar10.Value * this.Saturationstep;
-                    string Text = num2.ToString();
-                    this.textBoxSaturation.Text = Text;
-                    DsError.ThrowExceptionForHR(num1);
+                    int hr = this.m_ivpa.Set(VideoProcAmpProperty.Saturation, this.trackBar10.Value * this.Saturationstep, VideoProcAmpFlags.Manual);
+                    this.textBoxSaturation.Text = (this.trackBar10.Value * this.Saturationstep).ToString();
+                    DsError.ThrowExceptionForHR(hr);
                 }
             }
         }
@@ -1972,20 +1869,15 @@ namespace Webcam
             {
                 DsDevice[] devicesOfCat = DsDevice.GetDevicesOfCat(FilterCategory.VideoInputDevice);
                 IBaseFilter devFilter = null;
-                IBindCtx pctx = null;
-                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, pctx, devicesOfCat[this.devid].Name, out devFilter));
-                IAMVideoProcAmp iAmVideoProcAmp1 = (IAMVideoProcAmp)devFilter;
-                this.m_ivpa = iAmVideoProcAmp1;
-                int flags;
+                DsError.ThrowExceptionForHR(((IFilterGraph2)new FilterGraph()).AddSourceFilterForMoniker(devicesOfCat[this.devid].Mon, null, devicesOfCat[this.devid].Name, out devFilter));
+                this.m_ivpa = (IAMVideoProcAmp)devFilter;
                 VideoProcAmpFlags pLFlags;
                 // Same support check and scaling with Sharpnessstep.
-                if (iAmVideoProcAmp1.Get(VideoProcAmpProperty.Sharpness, out flags, out pLFlags) == 0)
+                if (this.m_ivpa.Get(VideoProcAmpProperty.Sharpness, out _, out pLFlags) == 0)
                 {
-                    int num1 = this.m_ivpa.Set(VideoProcAmpProperty.Sharpness, this.trackBar12.Value * this.Sharpnessstep, VideoProcAmpFlags.Manual);
-                    int num2 = this.trackBar12.Value * this.Sharpnessstep;
-                    string Text = num2.ToString();
-                    this.textBoxSharpness.Text = Text;
-                    DsError.ThrowExceptionForHR(num1);
+                    int hr = this.m_ivpa.Set(VideoProcAmpProperty.Sharpness, this.trackBar12.Value * this.Sharpnessstep, VideoProcAmpFlags.Manual);
+                    this.textBoxSharpness.Text = (this.trackBar12.Value * this.Sharpnessstep).ToString();
+                    DsError.ThrowExceptionForHR(hr);
                 }
             }
         }
@@ -2005,7 +1897,7 @@ namespace Webcam
             {
                 try
                 {
-                    this.ds();
+                    this.DisposeComponents();
                 }
                 finally
                 {
