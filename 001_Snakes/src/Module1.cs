@@ -6,107 +6,107 @@ internal class Module1 {
     [DllImport("msvcrt", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void* memset(void* p0, int p1, uint p2);
+    public static extern unsafe void* memset(void* dest, int value, uint count);
 
     [DllImport("msvcrt", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void* memcpy(void* p0, void* p1, uint p2);
+    public static extern unsafe void* memcpy(void* dest, void* src, uint count);
 
     [DllImport("msvcrt", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int strcpy_s(sbyte* p0, uint p1, sbyte* p2);
+    public static extern unsafe int strcpy_s(sbyte* dest, uint destSize, sbyte* src);
 
     [DllImport("kernel32", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
     [MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int WideCharToMultiByte(uint p0, uint p1, char* p2, int p3, sbyte* p4, int p5, sbyte* p6, int* p7);
+    public static extern unsafe int WideCharToMultiByte(uint codePage, uint flags, char* wideText, int wideLength, sbyte* text, int textSize, sbyte* defaultChar, int* usedDefaultChar);
 
     [DllImport("msvcrt", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe uint strlen(sbyte* p0);
+    public static extern unsafe uint strlen(sbyte* text);
 
     [DllImport("msvcrt", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void* malloc(uint p0);
+    public static extern unsafe void* malloc(uint size);
 
     [DllImport("msvcrt", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void free(void* p0);
+    public static extern unsafe void free(void* block);
 
     [DllImport("msvcrt", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern int abs(int p0);
+    public static extern int abs(int value);
 
     [DllImport("kernel32", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
     [MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern int MulDiv(int p0, int p1, int p2);
+    public static extern int MulDiv(int number, int numerator, int denominator);
 
     [DllImport("msvcrt", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int memmove_s(void* p0, uint p1, void* p2, uint p3);
+    public static extern unsafe int memmove_s(void* dest, uint destSize, void* src, uint count);
 
     [DllImport("cr", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int crChunkFileSendNet(cr_simple_net_op_t* p0, CRChunkFile_s* p1);
+    public static extern unsafe int crChunkFileSendNet(cr_simple_net_op_t* op, CRChunkFile_s* cf);
 
     [DllImport("cr", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe CRChunkBlock_s* crChunkFileFindTypeID(CRChunkFile_s* p0, sbyte* p1, uint p2);
+    public static extern unsafe CRChunkBlock_s* crChunkFileFindTypeID(CRChunkFile_s* cf, sbyte* type, uint n);
 
     [DllImport("cr", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe uint crChunkBlockOptionAsUints(CRChunkBlock_s* p0, sbyte* p1, uint* p2, uint p3);
+    public static extern unsafe uint crChunkBlockOptionAsUints(CRChunkBlock_s* block, sbyte* name, uint* values, uint max);
 
     [DllImport("cr", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern uint cr_simple_net_accept_client(uint p0);
+    public static extern uint cr_simple_net_accept_client(uint server);
 
     [DllImport("cr", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void cr_simple_net_op_init(cr_simple_net_op_t* p0);
+    public static extern unsafe void cr_simple_net_op_init(cr_simple_net_op_t* op);
 
     [DllImport("cr", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe uint cr_simple_net_server(sbyte* p0, sbyte* p1);
+    public static extern unsafe uint cr_simple_net_server(sbyte* ip, sbyte* port);
 
     [DllImport("cr", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int cr_simple_net_op_fail(cr_simple_net_op_t* p0);
+    public static extern unsafe int cr_simple_net_op_fail(cr_simple_net_op_t* op);
 
     [DllImport("cr", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe void crChunkUintsToBlockOption(CRChunkBlock_s* p0, sbyte* p1, uint* p2, uint p3);
+    public static extern unsafe void crChunkUintsToBlockOption(CRChunkBlock_s* block, sbyte* name, uint* values, uint count);
 
     [DllImport("cr", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe int crReceiveFile(cr_simple_net_op_t* p0, sbyte* p1, sbyte** p2);
+    public static extern unsafe int crReceiveFile(cr_simple_net_op_t* op, sbyte* folder, sbyte** path);
 
     [DllImport("cr", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern unsafe CRChunkFile_s* crChunkFileRecvNet(cr_simple_net_op_t* p0);
+    public static extern unsafe CRChunkFile_s* crChunkFileRecvNet(cr_simple_net_op_t* op);
 
     [DllImport("kernel32", SetLastError=true, CallingConvention=System.Runtime.InteropServices.CallingConvention.StdCall)]
     [MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern void Sleep(uint p0);
+    public static extern void Sleep(uint milliseconds);
 
     [System.STAThread]
     internal static int Main(string[] args) {
@@ -114,7 +114,6 @@ internal class Module1 {
         int index;
         string configFile;
         configFile = null;
-        string[] arguments = null;
         int vrWallMode;
         string argument = null;
         // The current process always counts itself, so a count of exactly one means no other
@@ -125,13 +124,12 @@ internal class Module1 {
             System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);
             vrWallMode = 0;
             configFile = "config.cfg";
-            arguments = args;
             index = 0;
             // Every argument is checked, so the flag may appear anywhere and repeats have no extra
             // effect. Arguments that do not match exactly, including ones differing only in case,
             // are ignored.
-            while (index < arguments.Length) {
-                argument = arguments[index];
+            while (index < args.Length) {
+                argument = args[index];
                 if (argument.Equals("/VRWall_ON")) {
                     vrWallMode = 1;
                 } // if (argument.Equals...

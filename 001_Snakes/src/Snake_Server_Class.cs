@@ -90,10 +90,8 @@ public class SnakeServer
     private SnakeInitializationByRegionGrowing getSnakePointsandCorners(Bitmap sbm)
     {
         // This method blocks the calling thread until the region growing is done.
-        SnakeInitializationByRegionGrowing snake = null;
-
         // Konturinitialisierung anlegen.
-        snake = new SnakeInitializationByRegionGrowing();
+        SnakeInitializationByRegionGrowing snake = new SnakeInitializationByRegionGrowing();
 
         // Bitmap zuweisen (Skalierung 1).
         snake.AssignBitmap(sbm, 1);

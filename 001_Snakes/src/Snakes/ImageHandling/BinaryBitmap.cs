@@ -321,7 +321,6 @@ namespace Snakes.ImageHandling
         private unsafe void Erode_Ones_Inner(byte* Im, byte* Om, int w, int start, int end)
         {
             int iCol;
-            byte msk_in;
             byte mask;
 
             byte* pImu = Im - w;
@@ -334,8 +333,7 @@ namespace Snakes.ImageHandling
             {
                 // Slides the 3-bit window 0xE0 so it is centred on column iCol, e.g. iCol 3 gives
                 // 0x38, covering bits 4..2.
-                msk_in = (byte)(ERODE_MASK >> (iCol - 1));
-                mask = msk_in;
+                mask = (byte)(ERODE_MASK >> (iCol - 1));
 
                 if ((ms & mask) == mask)
                 {
@@ -391,7 +389,6 @@ namespace Snakes.ImageHandling
         private unsafe void Dilate_Ones_Inner(byte* Im, byte* Om, int w, int start, int end)
         {
             int iCol;
-            byte msk_out;
             byte mask;
             byte* Omu, Omd;
             Omu = Om - w;
@@ -403,14 +400,13 @@ namespace Snakes.ImageHandling
             {
                 // Same sliding window as in erosion: the output gets the 3x3 block around the set
                 // input bit.
-                msk_out = (byte)(DILATE_MASK >> (iCol - 1));
-                mask = msk_out;
+                mask = (byte)(DILATE_MASK >> (iCol - 1));
 
                 if ((*Im & (0x80 >> iCol)) > 0)
                 {
-                    *Omu |= (byte)mask;
-                    *Om |= (byte)mask;
-                    *Omd |= (byte)mask;
+                    *Omu |= mask;
+                    *Om |= mask;
+                    *Omd |= mask;
                 }
             }
         }
@@ -546,8 +542,8 @@ namespace Snakes.ImageHandling
             m_Bmp = OutImg.Bmp;
         }
 
-        private unsafe delegate void Morph_Func_Border_Delegate(byte* p0, byte* p1, int p2);
-        private unsafe delegate void Morph_Func_Inner_Delegate(byte* p0, byte* p1, int p2, int p3, int p4);
+        private unsafe delegate void Morph_Func_Border_Delegate(byte* Im, byte* Om, int w);
+        private unsafe delegate void Morph_Func_Inner_Delegate(byte* Im, byte* Om, int w, int start, int end);
         #endregion
 
     }

@@ -79,12 +79,11 @@ namespace Snakes.ImageHandling
         {
             int x, y;
             bool isInner = false;
-            DirectionalPoint visited = null;
+            DirectionalPoint visited = new DirectionalPoint();
 
             innerContours.Clear();
             outerContours.Clear();
 
-            visited = new DirectionalPoint();
             int nX = unmodifiedRegion.Bmp.Width;
 
             int nY = unmodifiedRegion.Bmp.Height;
@@ -158,8 +157,7 @@ namespace Snakes.ImageHandling
         private void TraceOuterContour(DirectionalPoint start)
         {
             // Erzeuge Outer-Contour
-            ArrayList outerContour = null;
-            outerContour = new ArrayList();
+            ArrayList outerContour = new ArrayList();
             // The list is added before tracing, so FindContours can read it back as the last
             // entry.
             outerContours.Add(outerContour);
@@ -171,8 +169,7 @@ namespace Snakes.ImageHandling
         private void TraceInnerContour(DirectionalPoint start)
         {
             // Erzeuge Inner-Contour
-            ArrayList innerContour = null;
-            innerContour = new ArrayList();
+            ArrayList innerContour = new ArrayList();
             innerContours.Add(innerContour);
 
             // Erzeuge Contour

@@ -53,7 +53,6 @@ namespace Snakes.ImageHandling
             // Read-access to private member
             get
             {
-                byte localseedgray = this.seedGray;
                 return seedGray;
             }
         }
@@ -65,7 +64,6 @@ namespace Snakes.ImageHandling
             // Read-access to private member
             get
             {
-                byte localtolerance = this.tolerance;
                 return tolerance;
             }
 
@@ -82,7 +80,6 @@ namespace Snakes.ImageHandling
             // Read-access to private member
             get
             {
-                int localvalue = this.autoDeletePercentalLength;
                 return autoDeletePercentalLength;
             }
 
@@ -101,8 +98,6 @@ namespace Snakes.ImageHandling
             // Read-access to private member
             get
             {
-                bool localperformmorphologicaloperations = this
-                    .performMorphologicalOperations;
                 return performMorphologicalOperations;
             }
 
@@ -122,7 +117,6 @@ namespace Snakes.ImageHandling
             // Read-access to private member
             get
             {
-                bool localautothin = this.autoThinOut;
                 return autoThinOut;
             }
 
@@ -140,8 +134,7 @@ namespace Snakes.ImageHandling
             // Read-access to private member
             get
             {
-                ArrayList localExtractedSnakes = this.extractedSnakes;
-                return localExtractedSnakes;
+                return extractedSnakes;
             }
         }
 

@@ -88,8 +88,7 @@ namespace System.Threading
             // Read-access to private member
             get
             {
-                RunModeType localRunMode = this.runMode;
-                return localRunMode;
+                return this.runMode;
             }
 
             // Write-access to private member
@@ -109,8 +108,7 @@ namespace System.Threading
 
             get
             {
-                string localName = this.name;
-                return localName;
+                return this.name;
             }
         }
 
@@ -124,8 +122,7 @@ namespace System.Threading
 
             get
             {
-                ManualResetEvent localThreadIdleEvent = this.threadIdleEvent;
-                return localThreadIdleEvent;
+                return this.threadIdleEvent;
             }
         }
 

@@ -133,8 +133,7 @@ namespace msclr.interop
         {
             // StringToHGlobalUni allocates unmanaged memory. It stays allocated until
             // FreeNativeString runs, through Dispose or through the finalizer.
-            IntPtr ip = Marshal.StringToHGlobalUni(_from_object);
-            _ip = ip;
+            _ip = Marshal.StringToHGlobalUni(_from_object);
             *_to_object = (char*)_ip.ToPointer();
         }
 
