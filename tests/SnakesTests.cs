@@ -91,7 +91,7 @@ public class SnakesTests
     }
 
     [Fact]
-    public void J1_StartListensOnlyInVRWallMode()
+    public void Net2serial_ListensOnlyInVRWallMode()
     {
         string dir = Path.Combine(Path.GetTempPath(), "n2s_" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
@@ -115,7 +115,7 @@ public class SnakesTests
     }
 
     [Fact]
-    public void J2_ServerAnswersWithOuterAndInnerContours()
+    public void SnakeServer_AnswersWithOuterAndInnerContours()
     {
         int port = FreePort();
         Panel panel = new Panel();
@@ -183,7 +183,7 @@ public class SnakesTests
     }
 
     [Fact]
-    public void J3_RegionGrowingExtractsOuterAndInnerContours()
+    public void RegionGrowing_ExtractsOuterAndInnerContours()
     {
         using (SnakeInitializationByRegionGrowing snake = Grow(Wall(true), 1, false, 10))
         {
@@ -260,7 +260,7 @@ public class SnakesTests
     }
 
     [Fact]
-    public void J4_BeamerIpDialog()
+    public void BeamerIpDialog_CancelKeepsTheIpAndOkTakesTheInput()
     {
         // Cancel keeps the IP; OK takes the input without leading zeros, and groups of fewer than
         // three digits leave mask positions empty.
@@ -289,7 +289,7 @@ public class SnakesTests
     }
 
     [Fact]
-    public void J5_CustomControlThreadRaisesEventsOnTheControlThread()
+    public void CustomControlThread_RaisesEventsOnTheControlThread()
     {
         string events = "";
         using (CountingControlThread worker = new CountingControlThread())

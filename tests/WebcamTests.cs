@@ -107,7 +107,7 @@ public class WebcamTests : IClassFixture<WebcamApp>
     }
 
     [Fact]
-    public void W1_StartShowsTheConfiguredSettingsAndListens()
+    public void WebcamServer_StartShowsTheConfiguredSettingsAndListens()
     {
         Assert.Equal("Webcam Server", App.Text);
         Assert.Equal(new[] { "640", "480", "/tmp", "0" }, WebcamApp.Opened);
@@ -115,7 +115,7 @@ public class WebcamTests : IClassFixture<WebcamApp>
     }
 
     [Fact]
-    public void W2_StartAndStopCameraAtTwoResolutions()
+    public void Camera_StartsAndStopsAtTwoResolutions()
     {
         Ui(() =>
         {
@@ -139,7 +139,7 @@ public class WebcamTests : IClassFixture<WebcamApp>
     }
 
     [Fact]
-    public void W3_CaptureFrameSavesBildJpgAndShowsIt()
+    public void CaptureFrame_SavesBildJpgAndShowsIt()
     {
         string dir = TempDir();
         string bild = Path.Combine(dir, "Bild.jpg");
@@ -212,7 +212,7 @@ public class WebcamTests : IClassFixture<WebcamApp>
     }
 
     [Fact]
-    public void W4_DotsButtonChoosesTheCapturePath()
+    public void DotsButton_ChoosesTheCapturePath()
     {
         ChooseFolder("OK", true);
         string home = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
@@ -238,7 +238,7 @@ public class WebcamTests : IClassFixture<WebcamApp>
     }
 
     [Fact]
-    public void W5_SlidersAndAutoBoxesSetTheDevice()
+    public void SlidersAndAutoBoxes_SetTheDevice()
     {
         Ui(() =>
         {
@@ -277,7 +277,7 @@ public class WebcamTests : IClassFixture<WebcamApp>
     }
 
     [Fact]
-    public void W6_AutoForTheConfiguredTimeThenLocked()
+    public void AutoCommands_RunForTheConfiguredTimeThenLock()
     {
         Ui(() =>
         {
@@ -307,7 +307,7 @@ public class WebcamTests : IClassFixture<WebcamApp>
     [Theory]
     [InlineData(-12)]
     [InlineData(0)]
-    public void W7_SwAutoExposureSettlesInsideTheBand(int start)
+    public void SwExposure_SettlesInsideTheBand(int start)
     {
         Ui(() =>
         {
@@ -376,7 +376,7 @@ public class WebcamTests : IClassFixture<WebcamApp>
     }
 
     [Fact]
-    public void W8_RemoteCommandsThroughMainLoop()
+    public void MainLoop_RunsTheRemoteCommands()
     {
         string dir = TempDir();
         Ui(() =>
